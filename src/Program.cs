@@ -14,7 +14,9 @@ using PrisaVan.Services.DeviceBridge;
 using PrisaVan.Services.HardwareAgent;
 using PrisaVan.Services.Netzwerk;
 using PrisaVan.Services.Replikation;
+#if false // until #12
 using PrisaVan.Services.SystemAus;
+#endif
 using PrisaVan.Services.Update;
 using PrisaVan.Services.WindowsDrucker;
 using Microsoft.AspNetCore.Builder;
@@ -63,16 +65,21 @@ public class Program
         builder.Services.AddSingleton<IConfigService>(sp =>
         {
             var logger = sp.GetRequiredService<ILogger<ConfigService>>();
-            return new ConfigService(logger, rolleVorgabe: rolle);
+            return new ConfigService(logger, startRolle: rolle);
         });
 
+#if false // until #4
         builder.Services.AddSingleton<IOsToolsService, OsToolsService>();
+#endif
 
+#if false // until #18
         // Shared instance for PlymouthService and IPlymouthService.
         builder.Services.AddSingleton<global::PrisaVan.Services.PlymouthService>();
         builder.Services.AddSingleton<PrisaVan.Interfaces.IPlymouthService>(sp =>
             sp.GetRequiredService<global::PrisaVan.Services.PlymouthService>());
+#endif
 
+#if false // until #6
         builder.Services.AddSingleton<NfcPcscdService>();
         builder.Services.AddSingleton<NfcBaltechService>();
         builder.Services.AddSingleton<AddimatService>();
@@ -82,11 +89,17 @@ public class Program
             sp.GetRequiredService<NfcBaltechService>(),
             sp.GetRequiredService<AddimatService>(),
         });
+#endif
 
         builder.Services.AddSingleton<DruckGeraeteSignal>();
+#if false // until #5
         builder.Services.AddSingleton<PrinterService>();
+#endif
+#if false // until #6
         builder.Services.AddSingleton<PrisaVan.Services.Schank.SchankService>();
+#endif
 
+#if false // until #7
         builder.Services.AddSingleton<ISerialLinkFactory, SerialLinkFactory>();
         builder.Services.AddSingleton<DeviceBridgeService>();
         // Pairing-Client separat verdrahtet: Zertifikat-Akzeptanz nur für
@@ -104,7 +117,9 @@ public class Program
             return new BridgePairingClient(cfg, firewall, http,
                 sp.GetRequiredService<ILogger<BridgePairingClient>>(), sp.GetRequiredService<IOsToolsService>());
         });
+#endif
 
+#if false // until #8
         builder.Services.AddSingleton<IWifiService, WifiService>();
         builder.Services.AddSingleton<ILanUmgebung, LanUmgebung>();
         builder.Services.AddSingleton<LanNetzwerkService>(sp =>
@@ -113,7 +128,9 @@ public class Program
                 sp.GetRequiredService<ILanUmgebung>(),
                 TimeProvider.System,
                 () => sp.GetRequiredService<PrisaVan.Interfaces.IConfigService>().CurrentConfig.IsLocalServer));
+#endif
 
+#if false // until #9
         // CouchDB service
         builder.Services.AddSingleton<ICouchLocalTokenSigner>(sp =>
             new CouchLocalTokenSigner(() => sp.GetRequiredService<IConfigService>().CurrentConfig.CouchLocalKey));
@@ -130,15 +147,23 @@ public class Program
                 null,
                 null,
                 new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan }));
+#endif
 
+#if false // until #10
         builder.Services.AddSingleton<IZenronoService, ZenronoService>();
+#endif
 
+#if false // until #16
         builder.Services.AddSingleton<PrisaVan.Services.Zielserver.IZielserverAbruf,
             PrisaVan.Services.Zielserver.ZielserverAbruf>();
+#endif
 
         // ------------------- v2 local placeholder wiring --------------------
+#if false // until #10
         builder.Services.AddSingleton<ICouchTokenRefresher, CouchTokenRefresher>();
+#endif
 
+#if false // until #10
         builder.Services.AddSingleton<ICouchAdminRotationService>(sp =>
             new CouchAdminRotationService(
                 sp.GetRequiredService<ILogger<CouchAdminRotationService>>(),
@@ -148,25 +173,31 @@ public class Program
                 new HttpClient { Timeout = TimeSpan.FromSeconds(10) }));
         builder.Services.AddSingleton<ICouchAdminPromoter>(sp =>
             sp.GetRequiredService<ICouchAdminRotationService>());
+#endif
 
         builder.Services.AddSingleton<IMigrationStateStore>(sp =>
             new MigrationStateStore(
                 sp.GetRequiredService<ILogger<MigrationStateStore>>()));
 
+#if false // until #14
         builder.Services.AddSingleton<ILicMigrationClient, LicMigrationClient>();
         builder.Services.AddSingleton<ICloudMigrationClient, CloudMigrationClient>();
         builder.Services.AddSingleton<IMigrationOrchestrator, MigrationOrchestrator>();
+#endif
 
         // --- Test-Versetzung ---
         builder.Services.AddSingleton<ITestMigrationStateStore>(sp =>
             new TestMigrationStateStore(
                 sp.GetRequiredService<ILogger<TestMigrationStateStore>>()));
         builder.Services.AddSingleton<ILocalMigrationClient, LocalMigrationClient>();
+#if false // until #14
         builder.Services.AddSingleton<IBootKennung>(_ =>
             new BootKennung("/proc/sys/kernel/random/boot_id"));
         builder.Services.AddSingleton<ITestMigrationOrchestrator, TestMigrationOrchestrator>();
+#endif
 
         // --- Systeminstallation ---
+#if false // until #11
         builder.Services.AddSingleton<ISystemInstallService, SystemInstallService>();
 
         builder.Services.AddSingleton<IHwTestService, HwTestService>();
@@ -177,20 +208,28 @@ public class Program
             verfuegbarerPlatz: ordner => new DriveInfo(Directory.Exists(ordner) ? ordner : "/tmp").AvailableFreeSpace,
             "https://www.zenrono.example/iso/zenrono.iso"));
         builder.Services.AddSingleton<IUsbStickService, UsbStickService>();
+#endif
 
+#if false // until #7
         // Firewall
         builder.Services.AddSingleton<IUfwService, UfwService>();
+#endif
 
+#if false // until #5
         // Namensdienst
         builder.Services.AddSingleton<IAvahiService, AvahiService>();
+#endif
         builder.Services.AddSingleton<LocalPkiCoreClient>(_ =>
             new LocalPkiCoreClient(new HttpClient
             {
                 BaseAddress = new Uri("http://127.0.0.1:3040/"),
                 Timeout = TimeSpan.FromSeconds(30)
             }));
+#if false // until #13
         builder.Services.AddSingleton<LocalPkiService>();
+#endif
 
+#if false // until #18
         // ISystemInfoService — delegates to subsystem services
         builder.Services.AddSingleton<ISystemInfoService>(sp =>
         {
@@ -229,18 +268,27 @@ public class Program
                             .LogWarning(ex, "Hardware-Watchdog: Zustand nicht lesbar ({Art})", ex.GetType().Name))
                     : null);
         });
+#endif
         builder.Services.AddSingleton<ILocalTseProbe, LocalTseProbe>();
         builder.Services.AddSingleton<ITtydProbe, TtydProbe>();
+#if false // until #4
         builder.Services.AddSingleton<IDienstZustandProbe, DienstZustandProbe>();
+#endif
 
+#if false // until #17
         builder.Services.AddSingleton<ITseActivationService, TseActivationService>();
+#endif
 
         // Customer VPN: peer discovery + monitor.
+#if false // until #9
         builder.Services.AddSingleton<IVpnPeerDiscovery, VpnPeerDiscovery>();
+#endif
+#if false // until #17
         builder.Services.AddSingleton<CustomerVpnMonitorService>(sp => new CustomerVpnMonitorService(
             sp.GetRequiredService<ILogger<CustomerVpnMonitorService>>(),
             sp.GetRequiredService<IOsToolsService>(),
             new HttpClient { Timeout = TimeSpan.FromSeconds(10) }));
+#endif
 
         // --------------------------------------------------------------------
 
@@ -256,32 +304,47 @@ public class Program
         builder.Services.AddSingleton<PrisaVan.Services.Update.UpdateStateStore>(sp =>
             new PrisaVan.Services.Update.UpdateStateStore(sp.GetRequiredService<ILogger<PrisaVan.Services.Update.UpdateStateStore>>()));
 
+#if false // until #12
         builder.Services.AddSingleton<PrisaVan.Services.Update.WindowsUpdateAgentService>(sp =>
             ActivatorUtilities.CreateInstance<PrisaVan.Services.Update.WindowsUpdateAgentService>(sp, rolle));
+#endif
 
         builder.Services.AddSingleton<AutoUpdateZustandStore>(sp =>
             new AutoUpdateZustandStore(sp.GetRequiredService<ILogger<AutoUpdateZustandStore>>()));
 
+#if false // until #4
         builder.Services.AddSingleton<IPaketQuelle, PacmanPaketQuelle>();
+#endif
+#if false // until #12
         builder.Services.AddSingleton<IRuheWaechter, RuheWaechter>();
+#endif
         builder.Services.AddSingleton<IBetriebsruheClient, BetriebsruheClient>();
+#if false // until #4
         builder.Services.AddSingleton<IBasisBeimStart, BasisBeimStartSkript>();
+#endif
 
         // Aktivitäts-Merker und Hinweis.
         builder.Services.AddSingleton<GeraeteAktivitaet>();
+#if false // until #12
         builder.Services.AddSingleton<AnzeigeMeldung>();
+#endif
 
+#if false // until #12
         if (rolle == AppRolle.Client)
         {
             builder.Services.AddSingleton<ClientUpdateRuhe>();
         }
+#endif
 
+#if false // until #12
         builder.Services.AddSingleton<BetriebsruhePruefer>(sp =>
             new BetriebsruhePruefer(
                 sp.GetRequiredService<IConfigService>(),
                 sp.GetRequiredService<IRuheWaechter>(),
                 sp.GetRequiredService<IBetriebsruheClient>()));
+#endif
 
+#if false // until #12
         // System-Aus-Positivliste
         builder.Services.AddSingleton<SystemAusPruefung>(sp =>
             new SystemAusPruefung(
@@ -289,6 +352,7 @@ public class Program
                 sp.GetRequiredService<BetriebsruhePruefer>(),
                 sp.GetRequiredService<IMigrationStateStore>(),
                 sp.GetRequiredService<ITestMigrationStateStore>()));
+#endif
 
         if (OperatingSystem.IsWindows())
         {
@@ -299,23 +363,29 @@ public class Program
             builder.Services.AddSingleton<IWindowsDruckSchreiber, NichtWindowsDruckSchreiber>();
         }
         builder.Services.AddSingleton<IWindowsDruckerCoreClient, WindowsDruckerCoreClient>();
+#if false // until #4
         builder.Services.AddSingleton<SumatraPdfDruck>(sp =>
             new SumatraPdfDruck(
                 sp.GetRequiredService<IOsToolsService>(),
                 sp.GetRequiredService<IWindowsDruckSchreiber>(),
-                ermittleSumatraPfad: () => sp.GetRequiredService<IConfigService>().CurrentConfig.SumatraPfad,
-                programmverzeichnis: AppContext.BaseDirectory,
-                temporaererDatenordner: Path.GetTempPath(),
+                konfigPfad: () => sp.GetRequiredService<IConfigService>().CurrentConfig.SumatraPfad,
+                basis: AppContext.BaseDirectory,
+                temp: Path.GetTempPath(),
                 logger: sp.GetRequiredService<ILogger<SumatraPdfDruck>>()));
+#endif
 
         // Replikations-Wächter: Zustand + Gegenstellen-Probe.
+#if false // until #9
         builder.Services.AddSingleton<ReplikationsWaechterStatus>();
+#endif
         builder.Services.AddSingleton<IGegenstellenProbe>(sp =>
             new GegenstellenProbe(
                 sp.GetRequiredService<ILogger<GegenstellenProbe>>()));
 
         // Verbindlicher Update-Feed — Client-Seite.
+#if false // until #12
         builder.Services.AddSingleton<IVerbindlicherUpdateFeed, VerbindlicherUpdateFeedClient>();
+#endif
 
         builder.Services.AddSingleton<ApplianceUpdatePruefung>();
         builder.Services.AddSingleton<ApplianceUpdateClient>();
@@ -323,9 +393,13 @@ public class Program
         builder.Services.AddSingleton<AgentWhatsApp>(sp =>
             ActivatorUtilities.CreateInstance<AgentWhatsApp>(sp, rolle));
 
+#if false // until #15
         builder.Services.AddHardwareAgent();
+#endif
 
+#if false // until #4
         builder.Services.AddSingleton<UsbIpService>();
+#endif
 
         // Auto-Dienste (Hintergrunddienste.cs).
         Hintergrunddienste.Registriere(builder.Services, rolle);
@@ -358,6 +432,7 @@ public class Program
         }
 
         // Serverstart: Seed und Abgleich.
+#if false // until #10
         if (Hintergrunddienste.ServerStartabgleich(rolle))
         {
             app.Lifetime.ApplicationStarted.Register(() =>
@@ -373,7 +448,9 @@ public class Program
                 });
             });
         }
+#endif
 
+        app.UseRequestLogging();
         app.UseCors();
         app.UseAdminZugriffSchutz();
         app.UseWebSockets();
@@ -409,6 +486,7 @@ public class Program
         }
 
         app.MapGet("/healthz", () => Results.Ok(new { Status = "Healthy", Timestamp = DateTime.UtcNow })).AllowAnonymous();
+#if false // until #7
         // Device Bridge tunnel: raw WebSocket on its own route, bypassing the
         // JSON/controller pipeline (a byte stream must not be framed as HTTP).
         ((IApplicationBuilder)app).Map("/devicebridge", branch => branch.Run(ctx =>
@@ -419,6 +497,7 @@ public class Program
                 ctx.RequestServices.GetRequiredService<ISerialLinkFactory>(),
                 ctx.RequestServices.GetRequiredService<ILoggerFactory>(),
                 10000)));
+#endif
 
         app.MapControllers();
         app.MapHub<SysInfoHub>("/hubs/sysinfo");

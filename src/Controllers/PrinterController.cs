@@ -640,7 +640,7 @@ public class PrinterController : ControllerBase
         // The temp file is created on disk before the try, and the finally block removes it.
         // Delete errors are ignored so they cannot replace the print result.
         var tempFile = Path.GetTempFileName();
-        await File.WriteAllTextAsync(tempFile, testText);
+        await System.IO.File.WriteAllTextAsync(tempFile, testText);
 
         try
         {
@@ -654,7 +654,7 @@ public class PrinterController : ControllerBase
         }
         finally
         {
-            try { File.Delete(tempFile); } catch { }
+            try { System.IO.File.Delete(tempFile); } catch { }
         }
     }
 
@@ -712,7 +712,7 @@ public class PrinterController : ControllerBase
         var tempFile = Path.Combine(Path.GetTempPath(), $"dikasprint-{Guid.NewGuid():N}.pdf");
         try
         {
-            await File.WriteAllBytesAsync(tempFile, pdfBytes);
+            await System.IO.File.WriteAllBytesAsync(tempFile, pdfBytes);
             // Without -d, lp prints to the CUPS default destination.
             var args = string.IsNullOrWhiteSpace(request.Name) ? new[] { tempFile } : new[] { "-d", request.Name, tempFile };
             var result = await _osTools.RunProgAsync("/usr/bin/lp", args);
@@ -723,7 +723,7 @@ public class PrinterController : ControllerBase
         }
         finally
         {
-            try { File.Delete(tempFile); } catch { }
+            try { System.IO.File.Delete(tempFile); } catch { }
         }
     }
 

@@ -30,7 +30,7 @@ namespace PrisaVan.Controllers
         private readonly IConfigService _configService;
         private readonly ISystemInstallService _systemInstallService;
         private readonly IWifiService _wifiService;
-        private readonly IDikasService _dikasService;
+        private readonly IZenronoService _zenronoService;
         private readonly ICouchDbService _couchDbService;
         private readonly IMigrationOrchestrator _migrationOrchestrator;
         private readonly ITestMigrationOrchestrator _testMigrationOrchestrator;
@@ -51,7 +51,7 @@ namespace PrisaVan.Controllers
             IConfigService configService,
             ISystemInstallService systemInstallService,
             IWifiService wifiService,
-            IDikasService dikasService,
+            IZenronoService zenronoService,
             ICouchDbService couchDbService,
             IMigrationOrchestrator migrationOrchestrator,
             ITestMigrationOrchestrator testMigrationOrchestrator,
@@ -62,7 +62,7 @@ namespace PrisaVan.Controllers
             _configService = configService;
             _systemInstallService = systemInstallService;
             _wifiService = wifiService;
-            _dikasService = dikasService;
+            _zenronoService = zenronoService;
             _couchDbService = couchDbService;
             _migrationOrchestrator = migrationOrchestrator;
             _testMigrationOrchestrator = testMigrationOrchestrator;
@@ -134,7 +134,7 @@ namespace PrisaVan.Controllers
             _systemInstallStatus = "";
             _isRunning = true;
             AddLog("Starte Cloud-Demo (Modus: " + modus + ")...");
-            _dikasService.StartCloudDemo(demoUrl).Subscribe(
+            _zenronoService.StartCloudDemo(demoUrl).Subscribe(
                 msg => AddLog(msg),
                 err => { _logger.LogError(err, "Demo start failed"); AddLog($"ERROR: {err.Message}"); _isRunning = false; },
                 () => { AddLog("Demo bereit"); _isRunning = false; });
@@ -184,7 +184,7 @@ namespace PrisaVan.Controllers
 
                 AddLog("Lade Lizenz: " + key);
                 _logger.LogDebug("InstallApp: Loading license for key {Key}", cleanKey);
-                var license = await _dikasService.GetLicenseAsync(cleanKey);
+                var license = await _zenronoService.GetLicenseAsync(cleanKey);
                 AddLog("Lizenz gefunden: " + license.OnlineName);
                 _logger.LogDebug("InstallApp: License loaded - OnlineName={OnlineName}, DatabaseName={DatabaseName}", license.OnlineName, license.DatabaseName);
                 _logger.LogDebug("InstallApp: Selected install server {InstallServer}", installServer);
@@ -196,7 +196,7 @@ namespace PrisaVan.Controllers
                     // Stehengebliebene Umbau-Markierung einer früheren Installation verwerfen.
                     UmbauMarkeVerwerfen(installServer);
                     // New installation goes to dikas-next only
-                    _dikasService.StartServer(license, cleanKey, installServer).Subscribe(
+                    _zenronoService.StartServer(license, cleanKey, installServer).Subscribe(
                         srvMsg => AddLog(srvMsg),
                         srvErr =>
                         {
@@ -220,7 +220,7 @@ namespace PrisaVan.Controllers
                 // dikasweb = installs DikasWeb and CouchDB
                 // But only if the license does NOT target dikas-next
                 // A license created with dikas-next cannot go back to dikasweb
-                if (license.IsDikasNext)
+                if (license.IsZenronoNext)
                 {
                     _isRunning = false;
                     response.Message = "Diese Lizenz ist auf dikas-next umgestellt — eine Classic-Installation (dikasweb) ist nicht mehr möglich. Bitte zurückgehen und „DiKAS installieren“ wählen.";
@@ -266,7 +266,7 @@ namespace PrisaVan.Controllers
                             },
                             () =>
                             {
-                                _dikasService.StartServer(license, cleanKey, installServer).Subscribe(
+                                _zenronoService.StartServer(license, cleanKey, installServer).Subscribe(
                                     srvMsg => AddLog(srvMsg),
                                     srvErr => ErfassungFehlgeschlagen("Server", srvErr, webVorher),
                                     () =>
@@ -322,7 +322,7 @@ namespace PrisaVan.Controllers
                     return Ok(response);
                 }
 
-                var license = await _dikasService.GetLicenseAsync(cleanKey);
+                var license = await _zenronoService.GetLicenseAsync(cleanKey);
                 if (license == null || string.IsNullOrWhiteSpace(license.OnlineName))
                 {
                     response.Message = "Lizenz nicht gefunden";
@@ -353,7 +353,7 @@ namespace PrisaVan.Controllers
         {
             try
             {
-                var systemart = await _dikasService.GetInstallServerAsync();
+                var systemart = await _zenronoService.GetInstallServerAsync();
                 return Ok(new RestResponse { IsOk = true, Message = systemart });
             }
             catch (Exception ex)
@@ -616,7 +616,7 @@ namespace PrisaVan.Controllers
 
             // 2) Full system update BEFORE installing dikasnext
             AddLog("System-Update vor Wechsel...");
-            var updateResult = await _osToolsService.RunProgAsync("/usr/bin/sudo", new[] { "/opt/prisavan/scripts/pacman-abgekoppelt.sh", "-Syu", "--noconfirm" }, timeout: IOsToolsService.SyuZeitlimit);
+            var updateResult = await _osToolsService.RunProgAsync("/usr/bin/sudo", new[] { "/opt/prisavan/scripts/pacman-abgekoppelt.sh", "-Syu", "--noconfirm" }, zeitlimit: IOsToolsService.SyuZeitlimit);
             AddLog(updateResult.Output);
             if (updateResult.ExitCode != 0 && PacmanKonflikte.IstDateiKonflikt(updateResult.Error))
             {
@@ -632,7 +632,7 @@ namespace PrisaVan.Controllers
                     if (rmResult.ExitCode != 0)
                         AddLog($"Warnung: Konnte {dir} nicht entfernen: {rmResult.Error}");
                 }
-                updateResult = await _osToolsService.RunProgAsync("/usr/bin/sudo", new[] { "/opt/prisavan/scripts/pacman-abgekoppelt.sh", "-Syu", "--noconfirm" }, timeout: IOsToolsService.SyuZeitlimit);
+                updateResult = await _osToolsService.RunProgAsync("/usr/bin/sudo", new[] { "/opt/prisavan/scripts/pacman-abgekoppelt.sh", "-Syu", "--noconfirm" }, zeitlimit: IOsToolsService.SyuZeitlimit);
                 AddLog(updateResult.Output);
             }
             if (updateResult.ExitCode != 0)
@@ -651,7 +651,7 @@ namespace PrisaVan.Controllers
             }
 
             // 4) Copy config.json from dikasweb
-            if (File.Exists("/opt/dikasweb/config.json"))
+            if (System.IO.File.Exists("/opt/dikasweb/config.json"))
             {
                 AddLog("Kopiere config.json...");
                 var cpResult = await _osToolsService.RunProgAsync("/usr/bin/sudo", new[] { "cp", "/opt/dikasweb/config.json", "/opt/dikasnext/config.json" });
@@ -693,7 +693,7 @@ namespace PrisaVan.Controllers
                 // der Fehler geht an den Aufrufer (SwitchNext meldet „ERROR: …" im Protokoll).
                 try
                 {
-                    await _dikasService.ReconfigureForDikasNext(license)
+                    await _zenronoService.ReconfigureForZenronoNext(license)
                         .ForEachAsync(msg => AddLog(msg));
                 }
                 catch (Exception umstellungsFehler)
@@ -764,7 +764,7 @@ namespace PrisaVan.Controllers
 
         private Task<(bool, FrontendZustand)> EnsureDikasWebInstalledAndRunningAsync()
         {
-            return new DikasWebBereitstellung(_osToolsService).InstallierenUndStartenAsync(AddLog);
+            return new ZenronoWebBereitstellung(_osToolsService).InstallierenUndStartenAsync(AddLog);
         }
 
         /// <summary>
@@ -837,7 +837,7 @@ namespace PrisaVan.Controllers
         /// </summary>
         private Task UpdateNginxProxySettingsAsync(int targetPort)
         {
-            return _dikasService.SwitchKasseProxyAsync(targetPort);
+            return _zenronoService.SwitchKasseProxyAsync(targetPort);
         }
 
         [HttpGet("fullupdate")]
@@ -1085,13 +1085,13 @@ namespace PrisaVan.Controllers
 
             try
             {
-                if (!File.Exists(PacmanConfPath))
+                if (!System.IO.File.Exists(PacmanConfPath))
                 {
                     response.Message = "pacman.conf nicht gefunden";
                     return Ok(response);
                 }
 
-                var content = File.ReadAllText(PacmanConfPath);
+                var content = System.IO.File.ReadAllText(PacmanConfPath);
 
                 string newContent;
                 if (channel == "beta")
@@ -1113,7 +1113,7 @@ namespace PrisaVan.Controllers
                 if (ok)
                 {
                     // Lizenzserver-Einstellungen für dikas-next nach dem Kanalwechsel neu übernehmen.
-                    await _dikasService.ApplyLicenseServerToDikasNextAsync();
+                    await _zenronoService.ApplyLicenseServerToZenronoNextAsync();
                     response.IsOk = true;
                     response.Message = $"Kanal auf {channel} gesetzt";
                 }

@@ -80,7 +80,7 @@ public sealed class DienstZustandProbe : IDienstZustandProbe
 
         try
         {
-            var ergebnis = await _os.RunProgAsync(Programm, Argumente, timeoutOverride: _zeitlimit);
+            var ergebnis = await _os.RunProgAsync(Programm, Argumente, zeitlimit: _zeitlimit);
             if (ergebnis.ExitCode != 0)
             {
                 _logger.LogWarning("Dienst-Zustand: {Programm} endete mit Code {Code} ({Fehler}) — nicht ermittelbar",

@@ -249,7 +249,7 @@ namespace PrisaVan.Services {
 		private async Task<string?> SystemZustandAsync() {
 			try {
 				var ergebnis = await _osToolsService.RunProgAsync(
-					SystemctlBin, new[] { "is-system-running" }, timeout: ZustandZeitlimit);
+					SystemctlBin, new[] { "is-system-running" }, zeitlimit: ZustandZeitlimit);
 				return ergebnis.Output;
 			} catch (Exception e) {
 				_logger.LogWarning(e, "systemctl is-system-running nicht lesbar — kein Bootsplash");

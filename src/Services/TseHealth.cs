@@ -60,10 +60,10 @@ public static class TseHealth
 
     /// <summary>
     /// Gesund genug - der geteilte Vertrag liegt in
-    /// <see cref="Dikas.Api.Contracts.V1.Responses.Tse.TseHealth"/>.
+    /// <see cref="Zenrono.Api.Contracts.V1.Responses.Tse.TseHealth"/>.
     /// </summary>
-    public static bool IsHealthy(string level) => Dikas.Api.Contracts.V1.Responses.Tse.TseHealth.IsHealthy(level);
+    public static bool IsHealthy(string level) => Zenrono.Api.Contracts.V1.Responses.Tse.TseHealth.IsHealthy(level);
 
-    /// <inheritdoc cref="Dikas.Api.Contracts.V1.Responses.Tse.TseHealth.RankForOrdering"/>
-    public static int RankForOrdering(string level) => Dikas.Api.Contracts.V1.Responses.Tse.TseHealth.RankForOrdering(level);
+    /// <inheritdoc cref="Zenrono.Api.Contracts.V1.Responses.Tse.TseHealth.RankForOrdering"/>
+    public static int RankForOrdering(string level) => Zenrono.Api.Contracts.V1.Responses.Tse.TseHealth.RankForOrdering(level);
 }

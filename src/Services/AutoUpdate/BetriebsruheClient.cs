@@ -53,7 +53,7 @@ public class BetriebsruheClient : IBetriebsruheClient
         _http = http;
     }
 
-    public async Task<(BetriebsruheAbfrage Abfrage, Models.BetriebsruheMessung? Messung)> AbfragenAsync(
+    public async Task<(BetriebsruheAbfrage Lage, Models.BetriebsruheMessung? Messung)> AbfragenAsync(
         CancellationToken ct = default)
     {
         try

@@ -102,3 +102,21 @@ public sealed record BasisVorabErgebnis(string Zustand, string Text)
         };
     }
 }
+
+/// <summary>
+/// Der Basissprung vor dem Systemstart.
+/// </summary>
+public interface IBasisBeimStart
+{
+    /// <summary>Ob der Sprung für den nächsten Start bereitliegt.</summary>
+    bool IstBereit { get; }
+
+    /// <summary>Startet den Vorabdurchgang und wertet ihn aus.</summary>
+    Task<BasisVorabErgebnis> VorabAsync();
+
+    /// <summary>Entschärft den vorbereiteten Sprung.</summary>
+    Task EntschaerfenAsync();
+
+    /// <summary>Das Ergebnis des letzten Sprungs; null, wenn keines vorliegt.</summary>
+    BasisBeimStartErgebnis? LiesErgebnis();
+}

@@ -1,6 +1,6 @@
 using System.Net.Http;
-using Dikas.Api.Contracts.V1.HardwareAgent;
-using Dikas.HardwareAgent.Core;
+using Zenrono.Api.Contracts.V1.HardwareAgent;
+using Zenrono.HardwareAgent.Core;
 using Microsoft.AspNetCore.Http.Connections.Client;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;

@@ -1,0 +1,6 @@
+namespace Zenrono.HardwareAgent.Core;
+
+/// <summary>Führt ZVT-Befehle am lokalen Zahlungsterminal aus.</summary>
+public interface ILocalZvtExecutor
+{
+}

@@ -1,0 +1,6 @@
+namespace Zenrono.HardwareAgent.Core;
+
+/// <summary>Schickt Rohdruckdaten an einen Netzwerkdrucker.</summary>
+public interface IRawPrinterClient
+{
+}

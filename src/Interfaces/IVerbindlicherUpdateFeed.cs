@@ -1,0 +1,6 @@
+namespace PrisaVan.Interfaces;
+
+/// <summary>Verbindlicher Update-Feed, Client-Seite.</summary>
+public interface IVerbindlicherUpdateFeed
+{
+}
