@@ -68,9 +68,7 @@ public class Program
             return new ConfigService(logger, startRolle: rolle);
         });
 
-#if false // until #4
         builder.Services.AddSingleton<IOsToolsService, OsToolsService>();
-#endif
 
 #if false // until #18
         // Shared instance for PlymouthService and IPlymouthService.
@@ -79,7 +77,6 @@ public class Program
             sp.GetRequiredService<global::PrisaVan.Services.PlymouthService>());
 #endif
 
-#if false // until #6
         builder.Services.AddSingleton<NfcPcscdService>();
         builder.Services.AddSingleton<NfcBaltechService>();
         builder.Services.AddSingleton<AddimatService>();
@@ -89,15 +86,12 @@ public class Program
             sp.GetRequiredService<NfcBaltechService>(),
             sp.GetRequiredService<AddimatService>(),
         });
-#endif
 
         builder.Services.AddSingleton<DruckGeraeteSignal>();
 #if false // until #5
         builder.Services.AddSingleton<PrinterService>();
 #endif
-#if false // until #6
         builder.Services.AddSingleton<PrisaVan.Services.Schank.SchankService>();
-#endif
 
 #if false // until #7
         builder.Services.AddSingleton<ISerialLinkFactory, SerialLinkFactory>();
@@ -119,7 +113,6 @@ public class Program
         });
 #endif
 
-#if false // until #8
         builder.Services.AddSingleton<IWifiService, WifiService>();
         builder.Services.AddSingleton<ILanUmgebung, LanUmgebung>();
         builder.Services.AddSingleton<LanNetzwerkService>(sp =>
@@ -128,7 +121,6 @@ public class Program
                 sp.GetRequiredService<ILanUmgebung>(),
                 TimeProvider.System,
                 () => sp.GetRequiredService<PrisaVan.Interfaces.IConfigService>().CurrentConfig.IsLocalServer));
-#endif
 
 #if false // until #9
         // CouchDB service
@@ -153,10 +145,8 @@ public class Program
         builder.Services.AddSingleton<IZenronoService, ZenronoService>();
 #endif
 
-#if false // until #16
         builder.Services.AddSingleton<PrisaVan.Services.Zielserver.IZielserverAbruf,
             PrisaVan.Services.Zielserver.ZielserverAbruf>();
-#endif
 
         // ------------------- v2 local placeholder wiring --------------------
 #if false // until #10
@@ -225,9 +215,7 @@ public class Program
                 BaseAddress = new Uri("http://127.0.0.1:3040/"),
                 Timeout = TimeSpan.FromSeconds(30)
             }));
-#if false // until #13
         builder.Services.AddSingleton<LocalPkiService>();
-#endif
 
 #if false // until #18
         // ISystemInfoService — delegates to subsystem services
@@ -271,9 +259,7 @@ public class Program
 #endif
         builder.Services.AddSingleton<ILocalTseProbe, LocalTseProbe>();
         builder.Services.AddSingleton<ITtydProbe, TtydProbe>();
-#if false // until #4
         builder.Services.AddSingleton<IDienstZustandProbe, DienstZustandProbe>();
-#endif
 
 #if false // until #17
         builder.Services.AddSingleton<ITseActivationService, TseActivationService>();
@@ -312,16 +298,12 @@ public class Program
         builder.Services.AddSingleton<AutoUpdateZustandStore>(sp =>
             new AutoUpdateZustandStore(sp.GetRequiredService<ILogger<AutoUpdateZustandStore>>()));
 
-#if false // until #4
         builder.Services.AddSingleton<IPaketQuelle, PacmanPaketQuelle>();
-#endif
 #if false // until #12
         builder.Services.AddSingleton<IRuheWaechter, RuheWaechter>();
 #endif
         builder.Services.AddSingleton<IBetriebsruheClient, BetriebsruheClient>();
-#if false // until #4
         builder.Services.AddSingleton<IBasisBeimStart, BasisBeimStartSkript>();
-#endif
 
         // Aktivitäts-Merker und Hinweis.
         builder.Services.AddSingleton<GeraeteAktivitaet>();
@@ -363,7 +345,6 @@ public class Program
             builder.Services.AddSingleton<IWindowsDruckSchreiber, NichtWindowsDruckSchreiber>();
         }
         builder.Services.AddSingleton<IWindowsDruckerCoreClient, WindowsDruckerCoreClient>();
-#if false // until #4
         builder.Services.AddSingleton<SumatraPdfDruck>(sp =>
             new SumatraPdfDruck(
                 sp.GetRequiredService<IOsToolsService>(),
@@ -372,7 +353,6 @@ public class Program
                 basis: AppContext.BaseDirectory,
                 temp: Path.GetTempPath(),
                 logger: sp.GetRequiredService<ILogger<SumatraPdfDruck>>()));
-#endif
 
         // Replikations-Wächter: Zustand + Gegenstellen-Probe.
 #if false // until #9
@@ -397,9 +377,7 @@ public class Program
         builder.Services.AddHardwareAgent();
 #endif
 
-#if false // until #4
         builder.Services.AddSingleton<UsbIpService>();
-#endif
 
         // Auto-Dienste (Hintergrunddienste.cs).
         Hintergrunddienste.Registriere(builder.Services, rolle);

@@ -111,6 +111,9 @@ public class AppConfig
     /// <summary>Baltech-Leser eingeschaltet; wird beim ersten Einstecken gesetzt.</summary>
     public bool NfcBaltech { get; set; }
 
+    /// <summary>Anschluss des Baltech-Lesers (COM-Name oder Geraetepfad); leer oder COM3: automatisch suchen.</summary>
+    public string BaltechComport { get; set; } = string.Empty;
+
     // ---- Geraete-Bruecke und Hardware-Agent ----
 
     /// <summary>Einstellungen der Geraete-Bruecke.</summary>

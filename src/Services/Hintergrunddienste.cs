@@ -30,9 +30,7 @@ namespace PrisaVan.Services
 #if false // until #18
             typeof(PlymouthService),
 #endif
-#if false // until #8
             typeof(LanNetzwerkService),
-#endif
 #if false // until #10
             typeof(CouchAdminRotationHostedService),
 #endif
@@ -42,9 +40,7 @@ namespace PrisaVan.Services
 #if false // until #10
             typeof(UmbauDikaswebNachholen),
 #endif
-#if false // until #13
             typeof(LocalPkiService),
-#endif
 #if false // until #9
             typeof(PeerSyncReconciler),
             typeof(ReplikationsWaechter),
@@ -69,9 +65,7 @@ namespace PrisaVan.Services
 #if false // until #17
             typeof(TseMountService),
 #endif
-#if false // until #4
             typeof(UsbIpService),
-#endif
 #if false // until #17
             typeof(ServerDiensteStartService),
 #endif
@@ -111,9 +105,7 @@ namespace PrisaVan.Services
         private static readonly System.Collections.Generic.HashSet<System.Type> NurAufDerLinuxBox =
             new()
             {
-#if false // until #8
                 typeof(LanNetzwerkService),
-#endif
 #if false // until #17
                 typeof(ServerDiensteStartService),
 #endif
@@ -214,10 +206,8 @@ namespace PrisaVan.Services
             var liste = new List<System.Type>
             {
                 // Alle NFC-Leser zusammen.
-#if false // until #6
                 typeof(IEnumerable<INfcReader>),
                 typeof(SchankService),
-#endif
             };
             // The printer service is resolved early only on Linux.
             if (istLinux)

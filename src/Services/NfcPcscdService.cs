@@ -94,7 +94,7 @@ public class NfcPcscdService : INfcReader, IDisposable
             {
                 // pcscd is enabled and started before Start, so that the context can be
                 // established on non-Windows hosts.
-                await _osToolsService.UpdateServiceAsync("pcscd", enable: true, start: true);
+                await _osToolsService.UpdateServiceAsync("pcscd", enable: true, active: true);
             }
             Start();
         }
