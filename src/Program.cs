@@ -14,9 +14,7 @@ using PrisaVan.Services.DeviceBridge;
 using PrisaVan.Services.HardwareAgent;
 using PrisaVan.Services.Netzwerk;
 using PrisaVan.Services.Replikation;
-#if false // until #12
 using PrisaVan.Services.SystemAus;
-#endif
 using PrisaVan.Services.Update;
 using PrisaVan.Services.WindowsDrucker;
 using Microsoft.AspNetCore.Builder;
@@ -70,12 +68,10 @@ public class Program
 
         builder.Services.AddSingleton<IOsToolsService, OsToolsService>();
 
-#if false // until #18
         // Shared instance for PlymouthService and IPlymouthService.
         builder.Services.AddSingleton<global::PrisaVan.Services.PlymouthService>();
         builder.Services.AddSingleton<PrisaVan.Interfaces.IPlymouthService>(sp =>
             sp.GetRequiredService<global::PrisaVan.Services.PlymouthService>());
-#endif
 
         builder.Services.AddSingleton<NfcPcscdService>();
         builder.Services.AddSingleton<NfcBaltechService>();
@@ -88,12 +84,9 @@ public class Program
         });
 
         builder.Services.AddSingleton<DruckGeraeteSignal>();
-#if false // until #5
         builder.Services.AddSingleton<PrinterService>();
-#endif
         builder.Services.AddSingleton<PrisaVan.Services.Schank.SchankService>();
 
-#if false // until #7
         builder.Services.AddSingleton<ISerialLinkFactory, SerialLinkFactory>();
         builder.Services.AddSingleton<DeviceBridgeService>();
         // Pairing-Client separat verdrahtet: Zertifikat-Akzeptanz nur für
@@ -111,7 +104,6 @@ public class Program
             return new BridgePairingClient(cfg, firewall, http,
                 sp.GetRequiredService<ILogger<BridgePairingClient>>(), sp.GetRequiredService<IOsToolsService>());
         });
-#endif
 
         builder.Services.AddSingleton<IWifiService, WifiService>();
         builder.Services.AddSingleton<ILanUmgebung, LanUmgebung>();
@@ -122,7 +114,6 @@ public class Program
                 TimeProvider.System,
                 () => sp.GetRequiredService<PrisaVan.Interfaces.IConfigService>().CurrentConfig.IsLocalServer));
 
-#if false // until #9
         // CouchDB service
         builder.Services.AddSingleton<ICouchLocalTokenSigner>(sp =>
             new CouchLocalTokenSigner(() => sp.GetRequiredService<IConfigService>().CurrentConfig.CouchLocalKey));
@@ -139,21 +130,15 @@ public class Program
                 null,
                 null,
                 new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan }));
-#endif
 
-#if false // until #10
         builder.Services.AddSingleton<IZenronoService, ZenronoService>();
-#endif
 
         builder.Services.AddSingleton<PrisaVan.Services.Zielserver.IZielserverAbruf,
             PrisaVan.Services.Zielserver.ZielserverAbruf>();
 
         // ------------------- v2 local placeholder wiring --------------------
-#if false // until #10
         builder.Services.AddSingleton<ICouchTokenRefresher, CouchTokenRefresher>();
-#endif
 
-#if false // until #10
         builder.Services.AddSingleton<ICouchAdminRotationService>(sp =>
             new CouchAdminRotationService(
                 sp.GetRequiredService<ILogger<CouchAdminRotationService>>(),
@@ -163,31 +148,25 @@ public class Program
                 new HttpClient { Timeout = TimeSpan.FromSeconds(10) }));
         builder.Services.AddSingleton<ICouchAdminPromoter>(sp =>
             sp.GetRequiredService<ICouchAdminRotationService>());
-#endif
 
         builder.Services.AddSingleton<IMigrationStateStore>(sp =>
             new MigrationStateStore(
                 sp.GetRequiredService<ILogger<MigrationStateStore>>()));
 
-#if false // until #14
         builder.Services.AddSingleton<ILicMigrationClient, LicMigrationClient>();
         builder.Services.AddSingleton<ICloudMigrationClient, CloudMigrationClient>();
         builder.Services.AddSingleton<IMigrationOrchestrator, MigrationOrchestrator>();
-#endif
 
         // --- Test-Versetzung ---
         builder.Services.AddSingleton<ITestMigrationStateStore>(sp =>
             new TestMigrationStateStore(
                 sp.GetRequiredService<ILogger<TestMigrationStateStore>>()));
         builder.Services.AddSingleton<ILocalMigrationClient, LocalMigrationClient>();
-#if false // until #14
         builder.Services.AddSingleton<IBootKennung>(_ =>
             new BootKennung("/proc/sys/kernel/random/boot_id"));
         builder.Services.AddSingleton<ITestMigrationOrchestrator, TestMigrationOrchestrator>();
-#endif
 
         // --- Systeminstallation ---
-#if false // until #11
         builder.Services.AddSingleton<ISystemInstallService, SystemInstallService>();
 
         builder.Services.AddSingleton<IHwTestService, HwTestService>();
@@ -198,17 +177,12 @@ public class Program
             verfuegbarerPlatz: ordner => new DriveInfo(Directory.Exists(ordner) ? ordner : "/tmp").AvailableFreeSpace,
             "https://www.zenrono.example/iso/zenrono.iso"));
         builder.Services.AddSingleton<IUsbStickService, UsbStickService>();
-#endif
 
-#if false // until #7
         // Firewall
         builder.Services.AddSingleton<IUfwService, UfwService>();
-#endif
 
-#if false // until #5
         // Namensdienst
         builder.Services.AddSingleton<IAvahiService, AvahiService>();
-#endif
         builder.Services.AddSingleton<LocalPkiCoreClient>(_ =>
             new LocalPkiCoreClient(new HttpClient
             {
@@ -217,7 +191,6 @@ public class Program
             }));
         builder.Services.AddSingleton<LocalPkiService>();
 
-#if false // until #18
         // ISystemInfoService — delegates to subsystem services
         builder.Services.AddSingleton<ISystemInfoService>(sp =>
         {
@@ -234,11 +207,11 @@ public class Program
             return new SystemInfoService(cfg, os, nfcReaders, tscService, display, ttyd, autoUpdateStore,
                 null,
                 null,
-                getIsoCaCertificatePem: () => sp.GetRequiredService<LocalPkiService>().GetCaCertificatePem(),
+                standortCaPem: () => sp.GetRequiredService<LocalPkiService>().GetCaCertificatePem(),
                 logger: logger,
-                getHwAgent: () => sp.GetRequiredService<IHardwareAgentSteuerung>(),
-                dienstZustand: dienstProbe,
-                replikationsZustand: replikationsZustand,
+                hardwareAgent: () => sp.GetRequiredService<IHardwareAgentSteuerung>(),
+                dienstZustandProbe: dienstProbe,
+                replikationsWaechter: replikationsZustand,
                 () =>
                 {
                     var drucker = WindowsDruckerFaehigkeit.Fuer(rolle, OperatingSystem.IsWindows());
@@ -256,25 +229,18 @@ public class Program
                             .LogWarning(ex, "Hardware-Watchdog: Zustand nicht lesbar ({Art})", ex.GetType().Name))
                     : null);
         });
-#endif
         builder.Services.AddSingleton<ILocalTseProbe, LocalTseProbe>();
         builder.Services.AddSingleton<ITtydProbe, TtydProbe>();
         builder.Services.AddSingleton<IDienstZustandProbe, DienstZustandProbe>();
 
-#if false // until #17
         builder.Services.AddSingleton<ITseActivationService, TseActivationService>();
-#endif
 
         // Customer VPN: peer discovery + monitor.
-#if false // until #9
         builder.Services.AddSingleton<IVpnPeerDiscovery, VpnPeerDiscovery>();
-#endif
-#if false // until #17
         builder.Services.AddSingleton<CustomerVpnMonitorService>(sp => new CustomerVpnMonitorService(
             sp.GetRequiredService<ILogger<CustomerVpnMonitorService>>(),
             sp.GetRequiredService<IOsToolsService>(),
             new HttpClient { Timeout = TimeSpan.FromSeconds(10) }));
-#endif
 
         // --------------------------------------------------------------------
 
@@ -290,43 +256,32 @@ public class Program
         builder.Services.AddSingleton<PrisaVan.Services.Update.UpdateStateStore>(sp =>
             new PrisaVan.Services.Update.UpdateStateStore(sp.GetRequiredService<ILogger<PrisaVan.Services.Update.UpdateStateStore>>()));
 
-#if false // until #12
         builder.Services.AddSingleton<PrisaVan.Services.Update.WindowsUpdateAgentService>(sp =>
             ActivatorUtilities.CreateInstance<PrisaVan.Services.Update.WindowsUpdateAgentService>(sp, rolle));
-#endif
 
         builder.Services.AddSingleton<AutoUpdateZustandStore>(sp =>
             new AutoUpdateZustandStore(sp.GetRequiredService<ILogger<AutoUpdateZustandStore>>()));
 
         builder.Services.AddSingleton<IPaketQuelle, PacmanPaketQuelle>();
-#if false // until #12
         builder.Services.AddSingleton<IRuheWaechter, RuheWaechter>();
-#endif
         builder.Services.AddSingleton<IBetriebsruheClient, BetriebsruheClient>();
         builder.Services.AddSingleton<IBasisBeimStart, BasisBeimStartSkript>();
 
         // Aktivitäts-Merker und Hinweis.
         builder.Services.AddSingleton<GeraeteAktivitaet>();
-#if false // until #12
         builder.Services.AddSingleton<AnzeigeMeldung>();
-#endif
 
-#if false // until #12
         if (rolle == AppRolle.Client)
         {
             builder.Services.AddSingleton<ClientUpdateRuhe>();
         }
-#endif
 
-#if false // until #12
         builder.Services.AddSingleton<BetriebsruhePruefer>(sp =>
             new BetriebsruhePruefer(
                 sp.GetRequiredService<IConfigService>(),
                 sp.GetRequiredService<IRuheWaechter>(),
                 sp.GetRequiredService<IBetriebsruheClient>()));
-#endif
 
-#if false // until #12
         // System-Aus-Positivliste
         builder.Services.AddSingleton<SystemAusPruefung>(sp =>
             new SystemAusPruefung(
@@ -334,7 +289,6 @@ public class Program
                 sp.GetRequiredService<BetriebsruhePruefer>(),
                 sp.GetRequiredService<IMigrationStateStore>(),
                 sp.GetRequiredService<ITestMigrationStateStore>()));
-#endif
 
         if (OperatingSystem.IsWindows())
         {
@@ -355,17 +309,13 @@ public class Program
                 logger: sp.GetRequiredService<ILogger<SumatraPdfDruck>>()));
 
         // Replikations-Wächter: Zustand + Gegenstellen-Probe.
-#if false // until #9
         builder.Services.AddSingleton<ReplikationsWaechterStatus>();
-#endif
         builder.Services.AddSingleton<IGegenstellenProbe>(sp =>
             new GegenstellenProbe(
                 sp.GetRequiredService<ILogger<GegenstellenProbe>>()));
 
         // Verbindlicher Update-Feed — Client-Seite.
-#if false // until #12
         builder.Services.AddSingleton<IVerbindlicherUpdateFeed, VerbindlicherUpdateFeedClient>();
-#endif
 
         builder.Services.AddSingleton<ApplianceUpdatePruefung>();
         builder.Services.AddSingleton<ApplianceUpdateClient>();
@@ -373,9 +323,7 @@ public class Program
         builder.Services.AddSingleton<AgentWhatsApp>(sp =>
             ActivatorUtilities.CreateInstance<AgentWhatsApp>(sp, rolle));
 
-#if false // until #15
         builder.Services.AddHardwareAgent();
-#endif
 
         builder.Services.AddSingleton<UsbIpService>();
 
@@ -410,7 +358,6 @@ public class Program
         }
 
         // Serverstart: Seed und Abgleich.
-#if false // until #10
         if (Hintergrunddienste.ServerStartabgleich(rolle))
         {
             app.Lifetime.ApplicationStarted.Register(() =>
@@ -426,7 +373,6 @@ public class Program
                 });
             });
         }
-#endif
 
         app.UseRequestLogging();
         app.UseCors();
@@ -464,7 +410,6 @@ public class Program
         }
 
         app.MapGet("/healthz", () => Results.Ok(new { Status = "Healthy", Timestamp = DateTime.UtcNow })).AllowAnonymous();
-#if false // until #7
         // Device Bridge tunnel: raw WebSocket on its own route, bypassing the
         // JSON/controller pipeline (a byte stream must not be framed as HTTP).
         ((IApplicationBuilder)app).Map("/devicebridge", branch => branch.Run(ctx =>
@@ -475,7 +420,6 @@ public class Program
                 ctx.RequestServices.GetRequiredService<ISerialLinkFactory>(),
                 ctx.RequestServices.GetRequiredService<ILoggerFactory>(),
                 10000)));
-#endif
 
         app.MapControllers();
         app.MapHub<SysInfoHub>("/hubs/sysinfo");

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Net;
 using System.Text.Json;
+using PrisaVan.Interfaces;
 using PrisaVan.Middleware;
 using PrisaVan.Models;
 using PrisaVan.Services.HardwareAgent;

@@ -70,7 +70,7 @@ public class PrinterController : ControllerBase
                 // -S ist ein Schreibvorgang auf der Pacman-Datenbank: einen fremden pacman-Lauf
                 // kurz abwarten, bei Timeout beim nächsten Aufruf erneut versuchen.
                 var fei = await PacmanSperre.PacmanSperreAbwartenAsync(
-                    _osTools, sperrTakt: CupsSperrTakt, versuche: CupsSperrVersuche);
+                    _osTools, takt: CupsSperrTakt, versuche: CupsSperrVersuche);
                 // If the package database stays locked, the method returns without enabling or
                 // starting CUPS. The next call tries again.
                 if (!fei)
@@ -340,7 +340,7 @@ public class PrinterController : ControllerBase
         // IPP prüfen (Port 631)
         var ippUri = $"ipp://{ip}:631/ipp/print";
         // An exit code of 0 means the device answered the IPP attribute request on port 631.
-        var result = await _osTools.RunProgAsync("/usr/bin/ipptool", ["-t", ippUri, "get-printer-attributes.test"]);
+        var result = await _osTools.RunProgAsync("/usr/bin/ipptool", ["-tv", ippUri, "get-printer-attributes.test"]);
 
         if (result.ExitCode == 0)
         {
@@ -466,7 +466,7 @@ public class PrinterController : ControllerBase
             {
                 // Matches both "printer X is idle. ..." and "printer X disabled since ...".
                 // Unknown texts are kept as they are.
-                var match = Regex.Match(line, @"printer (.+?) (?:is |disabled )(.+)");
+                var match = Regex.Match(line, @"printer (.+?) (?:is )?(.+)");
                 if (match.Success)
                 {
                     var printerName = match.Groups[1].Value;
@@ -806,7 +806,7 @@ public class PrinterController : ControllerBase
         {
             // avahi-browse is ended by timeout after 5 s. The kill leaves a nonzero exit code, so
             // non-empty output is still used.
-            var browseResult = await _osTools.RunProgAsync("/usr/bin/timeout", ["5", "avahi-browse", "-rpt", typ, "--no-fail"]);
+            var browseResult = await _osTools.RunProgAsync("/usr/bin/timeout", ["5", "avahi-browse", "-rptk", typ, "--no-fail"]);
 
             if (browseResult.ExitCode == 0 || !string.IsNullOrWhiteSpace(browseResult.Output))
             {

@@ -84,7 +84,7 @@ public class UpdateController : ControllerBase
     {
         // Returns false when a check is already running, so repeated presses do not start a second
         // one.
-        if (!_agent.TryStartCheckNow(force: false))
+        if (!_agent.TryStartCheckNow(installImmediately: false))
         {
             return Ok(new RestResponse { IsOk = false, Message = "Update-Check läuft bereits" });
         }
@@ -97,7 +97,7 @@ public class UpdateController : ControllerBase
     {
         // Install uses the same start call with force set, so it is refused too while any check is
         // running.
-        if (!_agent.TryStartCheckNow(force: true))
+        if (!_agent.TryStartCheckNow(installImmediately: true))
         {
             return Ok(new RestResponse { IsOk = false, Message = "Update-Check läuft bereits" });
         }

@@ -36,4 +36,47 @@ public sealed class HardwareWatchdogInfo
   public const string DropIn = "/etc/systemd/system.conf.d/zenrono-hardware-watchdog.conf";
 
   public const int CardReset = 32;
+
+  /// <summary>
+  /// Liest den Zustand des Wachhunds aus sysfs und die Einrichtung aus der Drop-In-Datei. Ohne
+  /// Geraeteverzeichnis ist der Zustand "fehlt"; ein Lesefehler geht an <paramref name="warnung"/>
+  /// und laesst den Zustand "unbekannt".
+  /// </summary>
+  public static HardwareWatchdogInfo Lies(string sysfsGeraet, string dropIn, Action<Exception>? warnung = null)
+  {
+    var info = new HardwareWatchdogInfo();
+    try
+    {
+      info.Eingerichtet = File.Exists(dropIn);
+      if (!Directory.Exists(sysfsGeraet))
+      {
+        info.Zustand = "fehlt";
+        return info;
+      }
+
+      info.Geraet = Zeile(sysfsGeraet, "identity");
+      info.TimeoutSek = int.TryParse(Zeile(sysfsGeraet, "timeout"), out var timeout) ? timeout : null;
+      // bootstatus traegt die WDIOF-Bits des letzten Starts; CardReset: der Wachhund hat neu gestartet.
+      info.NeustartDurchWatchdog = int.TryParse(Zeile(sysfsGeraet, "bootstatus"), out var boot)
+        ? (boot & CardReset) != 0
+        : null;
+      info.Aktiv = Zeile(sysfsGeraet, "state") switch
+      {
+        "active" => true,
+        "inactive" => false,
+        _ => null,
+      };
+      info.Zustand = info.Aktiv switch
+      {
+        true => "aktiv",
+        false => "inaktiv",
+        null => "unbekannt",
+      };
+    }
+    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+    {
+      warnung?.Invoke(ex);
+    }
+    return info;
+  }
 }

@@ -8,8 +8,10 @@ namespace PrisaVan.Services;
 /// </summary>
 public static class ChannelEndpoints
 {
-    /// <summary>Pfad der pacman.conf, deren Abschnitt [main] oder [beta] den Linux-Kanal bestimmt.</summary>
-    public static string PacmanConfPath => "/etc/pacman.conf";
+    /// <summary>Pfad der pacman.conf, deren Abschnitt [main] oder [beta] den Linux-Kanal bestimmt
+    /// (PRISAVAN_PACMAN_CONF lenkt ihn um, etwa auf eine Datei eines Testlaufs).</summary>
+    public static string PacmanConfPath =>
+        Environment.GetEnvironmentVariable("PRISAVAN_PACMAN_CONF") is { Length: > 0 } pfad ? pfad : "/etc/pacman.conf";
 
     /// <summary>Liefert unter Windows den Kanal aus der Konfiguration (von Program.cs gesetzt).</summary>
     public static Func<string?>? WindowsChannelProvider { get; set; }

@@ -70,7 +70,7 @@ public sealed class CouchTokenRefresher : ICouchTokenRefresher
 
         // updateHash is false here; the key comes from the license server rather than being
         // generated locally.
-        var angeschrieben = await _couchDbService.EnsureCouchLocalAuthAsync(neuerSchluessel, updateHash: false);
+        var angeschrieben = await _couchDbService.EnsureCouchLocalAuthAsync(neuerSchluessel, neustartAbwarten: false);
         if (!angeschrieben)
         {
             _logger.LogWarning("CouchToken-Refresh: local.ini nicht schreibbar — neuer Schluessel ist gespeichert, aber CouchDB kennt ihn nicht");

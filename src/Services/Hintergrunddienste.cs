@@ -27,53 +27,27 @@ namespace PrisaVan.Services
         /// </summary>
         private static readonly System.Type[] ServerDienste =
         {
-#if false // until #18
             typeof(PlymouthService),
-#endif
             typeof(LanNetzwerkService),
-#if false // until #10
             typeof(CouchAdminRotationHostedService),
-#endif
-#if false // until #14
             typeof(TestMigrationBootCleanup),
-#endif
-#if false // until #10
             typeof(UmbauDikaswebNachholen),
-#endif
             typeof(LocalPkiService),
-#if false // until #9
             typeof(PeerSyncReconciler),
             typeof(ReplikationsWaechter),
-#endif
-#if false // until #17
             typeof(CustomerVpnMonitorService),
-#endif
-#if false // until #18
             typeof(SysInfoBroadcastService),
             typeof(ErrorReportSenderService),
-#endif
-#if false // until #12
             typeof(WindowsUpdateAgentService),
             typeof(AutoUpdateService),
-#endif
-#if false // until #15
             typeof(HardwareAgentHostedService),
-#endif
-#if false // until #11
             typeof(AutoInstallService),
-#endif
-#if false // until #17
             typeof(TseMountService),
-#endif
             typeof(UsbIpService),
-#if false // until #17
             typeof(ServerDiensteStartService),
-#endif
             typeof(SelbstheilungsMelder),
             typeof(AgentWindowsDrucker),
-#if false // until #17
             typeof(HostEintraegeDienst),
-#endif
         };
 
         /// <summary>Dienste, die eine lokale CouchDB brauchen — auf einem
@@ -81,22 +55,12 @@ namespace PrisaVan.Services
         private static readonly System.Collections.Generic.HashSet<System.Type> NurMitLokalerCouchDb =
             new()
             {
-#if false // until #10
                 typeof(CouchAdminRotationHostedService),
-#endif
-#if false // until #14
                 typeof(TestMigrationBootCleanup),
-#endif
-#if false // until #9
                 typeof(PeerSyncReconciler),
                 typeof(ReplikationsWaechter),
-#endif
-#if false // until #12
                 typeof(AutoUpdateService),
-#endif
-#if false // until #10
                 typeof(UmbauDikaswebNachholen),
-#endif
             };
 
         /// <summary>
@@ -106,13 +70,9 @@ namespace PrisaVan.Services
             new()
             {
                 typeof(LanNetzwerkService),
-#if false // until #17
                 typeof(ServerDiensteStartService),
-#endif
                 typeof(SelbstheilungsMelder),
-#if false // until #17
                 typeof(HostEintraegeDienst),
-#endif
             };
 
         /// <summary>Dienste, die nur auf einem Windows-Server laufen.</summary>
@@ -137,31 +97,19 @@ namespace PrisaVan.Services
 
         private static readonly System.Type[] ClientDienste =
         {
-#if false // until #18
             typeof(ErrorReportSenderService),
-#endif
-#if false // until #12
             typeof(WindowsUpdateAgentService),
             typeof(AutoUpdateService),
-#endif
-#if false // until #15
             typeof(HardwareAgentHostedService),
-#endif
-#if false // until #17
             typeof(ClientRuhendeDiensteService),
             typeof(HostEintraegeDienst),
-#endif
         };
         /// <summary>
         /// A Windows client runs neither the auto update nor the host entries service.
         /// </summary>
         private static readonly System.Type[] WindowsClientDienste =
-#if false // until #17
             ClientDienste.Where(t => t != typeof(AutoUpdateService)
                                      && t != typeof(HostEintraegeDienst)).ToArray();
-#else
-            ClientDienste;
-#endif
 
         /// <summary>Die Dienste einer Rolle (testbar).</summary>
         public static IReadOnlyList<System.Type> Fuer(AppRolle rolle) =>
@@ -212,23 +160,17 @@ namespace PrisaVan.Services
             // The printer service is resolved early only on Linux.
             if (istLinux)
             {
-#if false // until #5
                 liste.Add(typeof(PrinterService));
-#endif
             }
 
             // Nur außerhalb der Client-Rolle.
             if (rolle != AppRolle.Client)
             {
-#if false // until #7
                 liste.AddRange(new[]
                 {
                     typeof(IUfwService),
-#if false // until #5
                     typeof(IAvahiService),
-#endif
                 });
-#endif
             }
 
             return liste;

@@ -53,13 +53,16 @@ public sealed class OsToolsService : IOsToolsService
     private static readonly HttpClient UrlPruefer = new() { Timeout = TimeSpan.FromSeconds(5) };
 
     private readonly ILogger<OsToolsService> _logger;
+    /// <summary>Einhängepunkt des TSE-Sticks; ein Test gibt einen eigenen Ordner.</summary>
+    private readonly string _tsePunkt;
 
     private readonly object _versionsSperre = new();
     private IReadOnlyDictionary<string, string>? _versionen;
 
-    public OsToolsService(ILogger<OsToolsService> logger)
+    public OsToolsService(ILogger<OsToolsService> logger, string tseEinhaengepunkt = TseFstab.Einhaengepunkt)
     {
         _logger = logger;
+        _tsePunkt = tseEinhaengepunkt;
     }
 
     public bool IsLinux => OperatingSystem.IsLinux();
@@ -413,15 +416,15 @@ public sealed class OsToolsService : IOsToolsService
     /// fstab-Zeile); hängt dort schon ein anderes Gerät, wird es vorher gelöst.</summary>
     public async Task<bool> MountTseAsync(string srcPath)
     {
-        var eingehaengt = EingehaengtAn(TseFstab.Einhaengepunkt);
+        var eingehaengt = EingehaengtAn(_tsePunkt);
         if (eingehaengt == srcPath) return true;
         if (eingehaengt != null)
         {
-            _logger.LogInformation("TSE: an {Punkt} hängt noch {Alt} — wird gelöst", TseFstab.Einhaengepunkt, eingehaengt);
-            try { await RunProgAsync(Sudo, ["umount", "-l", TseFstab.Einhaengepunkt], zeitlimit: AbfrageZeitlimit); }
+            _logger.LogInformation("TSE: an {Punkt} hängt noch {Alt} — wird gelöst", _tsePunkt, eingehaengt);
+            try { await RunProgAsync(Sudo, ["umount", "-l", _tsePunkt], zeitlimit: AbfrageZeitlimit); }
             catch (Win32Exception ex) { _logger.LogWarning(ex, "TSE: umount nicht ausführbar"); }
         }
-        return await MountDriveAsync(srcPath, TseFstab.Einhaengepunkt, "umask=000");
+        return await MountDriveAsync(srcPath, _tsePunkt, "umask=000");
     }
 
     /// <summary>Die Quelle, die an <paramref name="punkt"/> eingehängt ist (aus /proc/self/mounts); sonst null.</summary>

@@ -56,7 +56,7 @@ public class TseActivationService : ITseActivationService
         ILogger<TseActivationService> logger,
         IOsToolsService osTools,
         IAvahiService avahi,
-        HttpClient httpClient,
+        HttpClient? httpClient = null,
         TimeSpan? debounceWindow = null,
         TimeSpan? appRetryDelay = null,
         int appRetryMax = 24,
@@ -72,7 +72,7 @@ public class TseActivationService : ITseActivationService
         _logger = logger;
         _osTools = osTools;
         _avahi = avahi;
-        _httpClient = httpClient;
+        _httpClient = httpClient ?? CreateDefaultClient();
         _debounceWindow = debounceWindow ?? DefaultDebounce;
     }
 

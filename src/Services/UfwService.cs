@@ -127,7 +127,8 @@ public class UfwService : IUfwService
                 var needsUpdate = _lastConfig is null || NeedsUpdate(config);
                 // Stored before the rebuild, so a failed rebuild is not repeated for the same
                 // config.
-                _lastConfig = config;
+                // Eine Kopie: der Konfigurationsdienst meldet stets dasselbe, an Ort und Stelle geaenderte Objekt.
+                _lastConfig = System.Text.Json.JsonSerializer.Deserialize<AppConfig>(System.Text.Json.JsonSerializer.Serialize(config));
                 if (needsUpdate)
                 {
                     try

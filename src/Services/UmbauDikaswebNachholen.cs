@@ -147,7 +147,7 @@ public sealed class UmbauDikaswebNachholen : IHostedService, IDisposable
             schritt = "CouchDB antwortet auf http://127.0.0.1:5984";
             // CouchDB must answer before the indexes can be built; if it does not, the attempt
             // fails and is retried after Wiederholung.
-            if (!await _os.CheckUrlAsync("http://127.0.0.1:5984", abbruch: abbruch))
+            if (!await _os.CheckUrlAsync("http://127.0.0.1:5984", 2000, 60, cancellationToken: abbruch))
             {
                 return Gescheitert(schritt);
             }
@@ -189,7 +189,7 @@ public sealed class UmbauDikaswebNachholen : IHostedService, IDisposable
             schritt = $"{Frontend} antwortet auf http://127.0.0.1:{Port}";
             // Only a real answer on port 3030 lets the attempt go on; the proxy is not switched
             // before this point.
-            if (!await _os.CheckUrlAsync($"http://127.0.0.1:{Port}", abbruch: abbruch))
+            if (!await _os.CheckUrlAsync($"http://127.0.0.1:{Port}", 2000, 60, cancellationToken: abbruch))
             {
                 return Gescheitert(schritt);
             }

@@ -7,7 +7,7 @@ namespace Gegenstellen;
 public static class Programm
 {
     /// <summary>Die Adressen, die PrisaVan anspricht, solange --urls nichts anderes sagt.</summary>
-    public static readonly string[] VorgabeAdressen = [Kern.Adresse];
+    public static readonly string[] VorgabeAdressen = [Kern.Adresse, Kassenserver.Adresse, Lizenzserver.Adresse, Updateserver.Adresse, AgentCloud.Adresse, WhatsAppBruecke.Adresse];
 
     public static void Main(string[] args) => Bauen(args).Run();
 
@@ -18,9 +18,23 @@ public static class Programm
         if (string.IsNullOrEmpty(builder.Configuration["urls"]))
             builder.WebHost.UseUrls(string.Join(';', VorgabeAdressen));
         builder.Services.AddSingleton<KernPki>();
+        builder.Services.AddSingleton(Tse.Aus(builder.Configuration));
+        builder.Services.AddSingleton<Kassenserver.Kopplungen>();
+        AgentCloud.Dienste(builder.Services, builder.Configuration);
+        // https-Adressen (der Kassenserver) mit einem selbst erzeugten Zertifikat.
+        var zertifikat = Kassenserver.Zertifikat();
+        builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = zertifikat));
 
         var app = builder.Build();
         Kern.Abbilden(app);
+        Tse.Abbilden(app);
+        Kassenserver.Abbilden(app);
+        Lizenzserver.Abbilden(app);
+        Betriebsruhe.Abbilden(app);
+        Updateserver.Abbilden(app);
+        AgentCloud.Abbilden(app);
+        WhatsAppBruecke.Abbilden(app);
+        Migration.Abbilden(app);
         return app;
     }
 }

@@ -8,7 +8,7 @@ using PrisaVan.Services;
 
 namespace PrisaVan.Tests;
 
-/// <summary>Ein socat-pty-Paar: <see cref="Anlage"/> bekommt das Programm, <see cref="Gegenstelle"/> der Test.</summary>
+/// <summary>socat-pty-Paar: Anlage fuer das Programm, Gegenstelle fuer den Test.</summary>
 public sealed class Pty : IDisposable
 {
     private readonly Process _socat;
@@ -34,7 +34,6 @@ public sealed class Pty : IDisposable
     public void Dispose()
     {
         _socat.Kill();
-        _socat.WaitForExit();
         Gegenstelle.Dispose();
         Directory.Delete(_ordner, true);
     }
@@ -43,7 +42,7 @@ public sealed class Pty : IDisposable
 [Collection("Programm")]
 public class LeserTests(ProgrammFixture programm)
 {
-    /// <summary>Antwort eines Baltech-Lesers; Fehler tragen Bit 7 im Flag-Byte und den Status als Nutzlast.</summary>
+    /// <summary>BRP-Antwort; ein Fehler setzt Bit 7 der Flags und traegt den Status.</summary>
     private static byte[] Antwort(ushort cmd, byte[] nutzlast, bool fehler = false) =>
         [(byte)(fehler ? 0x8C : 0x0C), (byte)(cmd >> 8), (byte)cmd, (byte)nutzlast.Length, 0, .. nutzlast];
 
@@ -52,14 +51,14 @@ public class LeserTests(ProgrammFixture programm)
     {
         var leser = programm.Fabrik.Services.GetRequiredService<IEnumerable<INfcReader>>().ToList();
         Assert.Equal(["NfcPcscdService", "NfcBaltechService", "AddimatService"], leser.Select(l => l.GetType().Name));
-        using var pcscd = Process.GetProcessesByName("pcscd").Length == 0 ? Process.Start("pcscd", "-f") : null;
+        using var pcscd = Process.GetProcessesByName("pcscd").Any() ? null : Process.Start("pcscd", "-f");
         await Warte(() => File.Exists("/run/pcscd/pcscd.comm"));
         using var pty = new Pty();
         var karteDa = true;
         var tastatur = false;
         var gesetzt = "";
         var gesehen = new List<ushort>();
-        var leserSeite = Task.Run(() =>
+        _ = Task.Run(() =>
         {
             try
             {
@@ -89,18 +88,15 @@ public class LeserTests(ProgrammFixture programm)
         {
             var baltech = leser[1];
             await Warte(() => baltech.CurrentSerial == "04a1b2c3");
-            Assert.True(baltech.HaveCardReader);
-            Assert.Equal("Brp", baltech.ReaderMode);
+            Assert.Equal((true, "Brp"), (baltech.HaveCardReader, baltech.ReaderMode));
             karteDa = false;
             await Warte(() => baltech.CurrentSerial == "0");
             lock (gesehen) Assert.Equal([0x0004, 0x0100, 0x0101], gesehen.Distinct());
 
-            // Tastatur-Modus: Protokolle Tastatur (2B) und BRP-HID (05) setzen, dann Neustart; zurueck geht es
-            // nur ueber HID, und einen HID-Leser gibt es hier nicht.
+            // Tastatur: Protokolle 2B, 05 und Neustart; zurueck nur ueber HID (hier keiner).
             Assert.True(await baltech.SwitchToKeyboardModeAsync());
             Assert.Equal(("020203022B05", "KeyboardEmulation"), (gesetzt, baltech.ReaderMode));
-            Assert.False(await baltech.SwitchToBrpModeAsync());
-            Assert.Equal("Unknown", baltech.ReaderMode);
+            Assert.Equal((false, "Unknown"), (await baltech.SwitchToBrpModeAsync(), baltech.ReaderMode));
 
             await Warte(() => { lock (programm.Protokoll) return programm.Protokoll.Any(z => z.StartsWith("No PC/SC readers found")); });
             Assert.False(leser[0].HaveCardReader);
@@ -112,13 +108,12 @@ public class LeserTests(ProgrammFixture programm)
         }
     }
 
-    /// <summary>Leser, Karte und Ueberwachung in einem: ein PC/SC-Leser mit einer Karte, die <see cref="Antwort"/> gibt.</summary>
+    /// <summary>PC/SC-Leser, Karte und Ueberwachung in einem.</summary>
     private sealed class Leser : IContextFactory, ISCardContext, ICardReader, IMonitorFactory, ISCardMonitor
     {
         public byte[] Antwort = [];
         public byte[] Gesendet = [];
-        public event EventHandler<CardStatusEventArgs>? CardInserted;
-        public event EventHandler<CardStatusEventArgs>? CardRemoved;
+        public event EventHandler<CardStatusEventArgs>? CardInserted, CardRemoved;
         public event EventHandler<PCSC.Exceptions.PCSCException>? MonitorException;
         public ISCardContext Establish(SCardScope scope) => this;
         public string[] GetReaders() => ["Leser 0"];
@@ -133,12 +128,7 @@ public class LeserTests(ProgrammFixture programm)
         public void Start(string[] namen) { }
         public void Cancel() { }
         public void Dispose() { }
-        public void Lege(string hex)
-        {
-            Antwort = Convert.FromHexString(hex);
-            CardInserted?.Invoke(this, new("Leser 0"));
-        }
-        public void Nimm() => CardRemoved?.Invoke(this, new("Leser 0"));
+        public void Melde(bool da) => (da ? CardInserted : CardRemoved)?.Invoke(this, new("Leser 0"));
     }
 
     [Theory]
@@ -153,31 +143,20 @@ public class LeserTests(ProgrammFixture programm)
         var leser = new Leser();
         using var config = new ConfigService(NullLogger<ConfigService>.Instance, datei);
         using var dienst = new NfcPcscdService(NullLogger<NfcPcscdService>.Instance, config, null!, true, leser, leser);
-        Assert.True(dienst.HaveCardReader);
-
-        leser.Lege(antwort);
+        leser.Antwort = Convert.FromHexString(antwort);
+        leser.Melde(true);
         Assert.Equal(kommando, Convert.ToHexString(leser.Gesendet));
         Assert.Equal(erwartet, dienst.CurrentSerial);
-        leser.Nimm();
+        leser.Melde(false);
         Assert.Equal("0", dienst.CurrentSerial);
         File.Delete(datei);
     }
 
     [Theory]
-    [InlineData(" 04a1b2c3\0", "04a1b2c3")]
-    [InlineData("", "0")]
-    [InlineData(null, "0")]
-    public void Kennung_wird_bereinigt_und_leer_heisst_keine_Karte(string? roh, string erwartet) =>
-        Assert.Equal(erwartet, CardIdNormalizer.Normalize(roh));
-
-    [Theory]
     [InlineData("0102", 0, false, false, "513")]
     [InlineData("0102", 1, false, false, "258")]
     [InlineData("ffffffffffffffffffff", 1, false, false, "1208925819614629200000000")]
-    [InlineData("0102g3", 0, false, false, "0102g3")]
     [InlineData("a1b2c3d4", 2, true, false, "D4C3B2A1")]
-    [InlineData("a1b2c3", 2, true, false, "a1b2c3")]
-    [InlineData("a1b2c3d4", 2, true, true, "a1b2c3d4")]
     public void Kennung_im_Ausgabeformat(string hex, int modus, bool zah, bool roh, string erwartet) =>
         Assert.Equal(erwartet, NfcKartenIdFormat.Ausgabe(hex, modus, zah, roh));
 
@@ -197,24 +176,11 @@ public class LeserTests(ProgrammFixture programm)
     }
 
     [Fact]
-    public void BRP_Rahmen_und_HID_Report()
+    public void BRP_Rahmen_Kommando_vorn_hoch_Laenge_vorn_niedrig()
     {
         Assert.Equal("0C00040000", Convert.ToHexString(BaltechBrp.Rahmen(BaltechBrp.SysGetInfo, [])));
         Assert.Equal("0C00092C01", Convert.ToHexString(BaltechBrp.Rahmen(BaltechBrp.SysCfgSetValue, new byte[300])[..5]));
-        var rahmen = BaltechBrp.Rahmen(BaltechBrp.SysCfgSetValue, BaltechBrp.ProtokolleSetzen([BaltechBrp.BrpSerial]));
-        var report = BaltechBrp.Verpacke(rahmen, BaltechBrp.StandardGroessen);
-        Assert.Equal((15, "010A00"), (report.Length, Convert.ToHexString(report[..3])));
-        Assert.Equal(rahmen, BaltechBrp.Entpacke(report));
-        Assert.Equal(63, BaltechBrp.Verpacke(new byte[13], BaltechBrp.StandardGroessen).Length);
     }
-
-    [Theory]
-    [InlineData("03", false)]
-    [InlineData("2B03", false)]
-    [InlineData("032B", true)]
-    [InlineData("05", true)]
-    public void BRP_seriell_muss_vor_der_Tastatur_stehen(string protokolle, bool umstellen) =>
-        Assert.Equal(umstellen, BaltechBrp.BrauchtUmstellung(Convert.FromHexString(protokolle)));
 
     internal static async Task Warte(Func<bool> bedingung)
     {

@@ -18,23 +18,36 @@ public sealed class ProgrammFixture : IDisposable
     public string Ordner { get; } = Directory.CreateTempSubdirectory("prisavan-programm-").FullName;
     public WebApplicationFactory<Program> Fabrik { get; }
     public List<string> Protokoll { get; } = new();
+    public string Hosts => Path.Combine(Ordner, "hosts");
     private readonly string _altesVerzeichnis = Directory.GetCurrentDirectory();
 
     public ProgrammFixture()
     {
         Environment.SetEnvironmentVariable("PRISAVAN_DATA_DIR", Path.Combine(Ordner, "daten"));
+        // Der CouchDB-Platzhalter behaelt sein Admin-Passwort ueber Testlaeufe: es steht hier ausdruecklich
+        // (wie nach einer Rotation), damit die Admin-Rotation beim Start es nicht fuer spaetere Laeufe dreht.
+        Directory.CreateDirectory(Path.Combine(Ordner, "daten"));
+        File.WriteAllText(Path.Combine(Ordner, "daten", "prisavan.json"), "{\"CouchAdminPassword\":\"admin\"}");
         // Program.cs sucht die Web-Oberflaeche unter ../web/dist/browser, wenn /opt/prisavan/web fehlt.
         var web = Directory.CreateDirectory(Path.Combine(Ordner, "web", "dist", "browser")).FullName;
         File.WriteAllText(Path.Combine(web, "index.html"), "<html>Kassen-Box</html>");
         File.WriteAllText(Path.Combine(web, "app.js"), "console.log('app');");
         var start = Directory.CreateDirectory(Path.Combine(Ordner, "start")).FullName;
+        File.WriteAllText(Hosts, "127.0.0.1\tlocalhost\n");
         Directory.SetCurrentDirectory(start);
 
         Fabrik = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
         {
             b.UseContentRoot(start);
             b.ConfigureLogging(l => l.SetMinimumLevel(LogLevel.Debug).AddProvider(new Sammler(Protokoll)));
-            b.ConfigureServices(s => s.AddSingleton<IStartupFilter, AdresseAusKopf>());
+            b.ConfigureServices(s => s.AddSingleton<IStartupFilter, AdresseAusKopf>()
+                // Die Host-Einträge gehen in eine eigene hosts-Datei, nicht in die der Maschine.
+                .AddSingleton(sp => new PrisaVan.Services.HostEintraegeDienst(
+                    sp.GetRequiredService<ILogger<PrisaVan.Services.HostEintraegeDienst>>(),
+                    sp.GetRequiredService<PrisaVan.Interfaces.IConfigService>(),
+                    sp.GetRequiredService<PrisaVan.Interfaces.IOsToolsService>(), Hosts)));
+            // ufw nur mitschreiben, nicht die Testmaschine sperren.
+            b.ConfigureServices(UfwMitschrift.Einsetzen);
         });
         Fabrik.CreateClient().Dispose();
     }

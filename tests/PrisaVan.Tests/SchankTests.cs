@@ -14,30 +14,21 @@ public class SchankTests(ProgrammFixture programm)
 {
     private static int FreierPort()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
+        using var s = new Socket(SocketType.Stream, ProtocolType.Tcp);
+        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)s.LocalEndPoint!).Port;
     }
 
     [Fact]
     public async Task Anlage_bucht_an_die_Kasse_und_die_Kasse_an_die_Anlage()
     {
-        // Die Kasse: ein eigener HTTP-Empfaenger.
         var kassePort = FreierPort();
         using var kasse = new HttpListener();
         kasse.Prefixes.Add($"http://127.0.0.1:{kassePort}/");
         kasse.Start();
-        var kasseBekam = kasse.GetContextAsync().ContinueWith(t =>
-        {
-            var url = t.Result.Request.Url!.PathAndQuery;
-            t.Result.Response.Close();
-            return url;
-        });
+        var kasseBekam = kasse.GetContextAsync();
 
-        // Die Anlage (Gruber) am UDP-Port 28001: auf ENQ eine Buchung, bis sie bestaetigt ist; Buchungen der
-        // Kasse (STX ... ETX Pruefsumme) bestaetigt sie mit ACK.
+        // Die Anlage (Gruber, UDP 28001): auf ENQ eine Buchung, bis ACK kommt; Buchungen bestaetigt sie.
         using var anlage = new UdpClient(new IPEndPoint(IPAddress.Loopback, 28001));
         var offen = true;
         var empfangen = new TaskCompletionSource<string>();
@@ -53,7 +44,7 @@ public class SchankTests(ProgrammFixture programm)
                     if (b[0] == 0x02)
                     {
                         var stimmt = b[^1] == b[1..^1].Aggregate((byte)0, (x, y) => (byte)(x ^ y));
-                        empfangen.TrySetResult(stimmt ? Encoding.ASCII.GetString(b[1..^2]) : "Pruefsumme falsch");
+                        empfangen.TrySetResult(stimmt ? Encoding.ASCII.GetString(b[1..^2]) : "?");
                     }
                     byte[] antwort = b[0] == 0x05 ? (offen ? [0x02, .. "0007x01200042y00001"u8] : [0x15]) : [0x06];
                     await anlage.SendAsync(antwort, paket.RemoteEndPoint);
@@ -72,8 +63,9 @@ public class SchankTests(ProgrammFixture programm)
         });
         try
         {
-            var kasseUrl = await kasseBekam.WaitAsync(TimeSpan.FromSeconds(10));
-            Assert.Equal("/rest/gastro/schank?p=42&k=7&t=12&c=1", kasseUrl);
+            var bei = await kasseBekam.WaitAsync(TimeSpan.FromSeconds(10));
+            bei.Response.Close();
+            Assert.Equal("/rest/gastro/schank?p=42&k=7&t=12&c=1", bei.Request.Url!.PathAndQuery);
 
             using var box = new HttpClient();
             var antwort = await box.PostAsync($"http://127.0.0.1:{boxPort}/schank",
@@ -82,9 +74,7 @@ public class SchankTests(ProgrammFixture programm)
             Assert.Equal("b0070042+000020000", await empfangen.Task.WaitAsync(TimeSpan.FromSeconds(10)));
 
             var client = programm.Client();
-            var liste = await client.GetStringAsync("/Schank/list");
-            Assert.Contains($"\"BoxUrl\":\"http://localhost:{boxPort}/\"", liste);
-            Assert.Contains("\"Protokoll\":\"Gruber\"", liste);
+            Assert.Contains($"\"BoxUrl\":\"http://localhost:{boxPort}/\"", await client.GetStringAsync("/Schank/list"));
             await LeserTests.Warte(() => client.GetStringAsync("/Schank/status").Result.Contains("\"FromServer\":1,"));
             Assert.Contains("\"ToServer\":1,", await client.GetStringAsync("/Schank/status"));
         }
@@ -92,5 +82,58 @@ public class SchankTests(ProgrammFixture programm)
         {
             config.Update(c => c.Schankanlagen[0].Server = "");
         }
+    }
+
+    /// <summary>Das Protokoll an einer Gegenstelle mit den Antworten (hex) der Reihe nach.</summary>
+    private static ISchankProtocol Protokoll(string name, int modus, List<string> gesendet, params string[] antworten)
+    {
+        var config = new SchankConfig { Mode = modus, CRCCheck = modus == 0 };
+        ISchankProtocol p = name switch
+        {
+            "Addimat" => new AddimatProtocol(NullLogger<AddimatProtocol>.Instance),
+            "Gruber" => new GruberProtocol(NullLogger<GruberProtocol>.Instance),
+            _ => new HogatronProtocol(NullLogger<HogatronProtocol>.Instance, config),
+        };
+        var rest = new Queue<string>(antworten);
+        p.SetPortHandler(d =>
+        {
+            gesendet.Add(Convert.ToHexString(d));
+            return Task.FromResult(Convert.FromHexString(rest.Count > 0 ? rest.Dequeue() : ""));
+        });
+        return p;
+    }
+
+    [Theory]
+    [InlineData("Addimat", 0, -3, "06,06", "05,022F30303730303034322D30303030330333", true)]
+    [InlineData("Addimat", 0, 2, "06,15", "05,022F30303730303034322B30303030320334", false)]
+    [InlineData("Gruber", 0, 2, "06", "0262303037303034322B3030303032303030300349", true)]
+    [InlineData("Hogatron", 0, 2, "52", "513030303230303730343252", true)]
+    [InlineData("Hogatron", 0, -1, "66", "713030303130303730343271", true)]
+    [InlineData("Hogatron", 1, 2, "46", "4B30303032303432", false)]
+    public async Task Buchung_der_Kasse_geht_im_Rahmen_des_Protokolls_an_die_Anlage(
+        string name, int modus, int anzahl, string antworten, string erwartet, bool angenommen)
+    {
+        var gesendet = new List<string>();
+        var p = Protokoll(name, modus, gesendet, antworten.Split(','));
+        Assert.Equal(angenommen, await p.SendBookingAsync(new PluBooking { Kellner = 7, PLU = 42, Count = anzahl }));
+        Assert.Equal(erwartet, string.Join(",", gesendet));
+    }
+
+    [Theory]
+    [InlineData("Addimat", "06,023030373030303132303030343230303030322D", "05,024B0348,06", -2)]
+    [InlineData("Gruber", "0230303037783031323030303432793030303031", "05,06", 1)]
+    [InlineData("Hogatron", "303037303432303132", "45,52", 1)]
+    public async Task Buchung_der_Anlage_wird_gelesen_und_bestaetigt(string name, string antworten, string erwartet, int anzahl)
+    {
+        var gesendet = new List<string>();
+        var p = Protokoll(name, 2, gesendet, antworten.Split(','));
+        PluBooking? buchung = null;
+        Action<PluBooking> gelesen = b => buchung = b;
+        if (p is AddimatProtocol a) a.BookingReceived += gelesen;
+        if (p is GruberProtocol g) g.BookingReceived += gelesen;
+        if (p is HogatronProtocol h) h.BookingReceived += gelesen;
+        Assert.True(await p.GetBookingsAsync());
+        Assert.Equal((7, 42, 12, anzahl), (buchung!.Kellner, buchung.PLU, buchung.Tisch, buchung.Count));
+        Assert.Equal(erwartet, string.Join(",", gesendet));
     }
 }

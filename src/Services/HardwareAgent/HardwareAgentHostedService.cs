@@ -85,9 +85,9 @@ public sealed class HardwareAgentHostedService : BackgroundService, IHardwareAge
                 beiSperre,
                 loggerFactory.CreateLogger<AgentHubVerbindung>(),
                 beiAbweisung: beiAbweisung,
-                stopp: _stopp.Token,
-                zustelle: ZustelleErgebnisAsync,
-                faehigkeiten: whatsapp?.Faehigkeiten,
+                befehlsLebensdauer: _stopp.Token,
+                ergebnisZustellen: ZustelleErgebnisAsync,
+                zusaetzlicheFaehigkeiten: whatsapp?.Faehigkeiten,
                 abbrechen: _befehle.Abbrechen));
     }
 

@@ -1,6 +1,8 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace PrisaVan.Services.Update;
 
@@ -14,6 +16,55 @@ internal sealed class WindowsBlockmap
     {
         Chunks = chunks;
         Size = size;
+    }
+
+    /// <summary>
+    /// Liest eine Blockmap des Setups (gzip-gepacktes JSON: <c>files[]</c> mit <c>offset</c>,
+    /// <c>checksums</c> und <c>sizes</c>); null, wenn sie unlesbar ist oder ihre Bloecke nicht
+    /// lueckenlos genau <paramref name="size"/> Bytes abdecken.
+    /// </summary>
+    internal static WindowsBlockmap? Parse(byte[] bytes, long size)
+    {
+        try
+        {
+            using var roh = new MemoryStream(bytes);
+            using Stream quelle = bytes.Length > 1 && bytes[0] == 0x1f && bytes[1] == 0x8b
+                ? new GZipStream(roh, CompressionMode.Decompress)
+                : roh;
+            using var dokument = JsonDocument.Parse(quelle);
+            var chunks = new List<Chunk>();
+            var offset = 0L;
+            foreach (var datei in dokument.RootElement.GetProperty("files").EnumerateArray())
+            {
+                var pruefsummen = datei.GetProperty("checksums");
+                var groessen = datei.GetProperty("sizes");
+                if (datei.GetProperty("offset").GetInt64() != offset
+                    || pruefsummen.GetArrayLength() != groessen.GetArrayLength())
+                {
+                    return null;
+                }
+
+                for (var i = 0; i < groessen.GetArrayLength(); i++)
+                {
+                    var groesse = groessen[i].GetInt32();
+                    var pruefsumme = pruefsummen[i].GetString();
+                    if (groesse <= 0 || string.IsNullOrEmpty(pruefsumme))
+                    {
+                        return null;
+                    }
+
+                    chunks.Add(new Chunk(offset, groesse, pruefsumme));
+                    offset += groesse;
+                }
+            }
+
+            return chunks.Count > 0 && offset == size ? new WindowsBlockmap(chunks, size) : null;
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidDataException or KeyNotFoundException
+                                       or InvalidOperationException or FormatException)
+        {
+            return null;
+        }
     }
 
     internal static async Task<bool> ReconstructAsync(

@@ -249,9 +249,9 @@ public class WindowsUpdateAgentService : BackgroundService
                 // haengende Kunden spreizen sich automatisch (User-Decision 2026-05-27, blueprints.md §3.4).
                 var systemId = _config.CurrentConfig.SystemId;
                 var delay = consecutiveFailures == 0
-                    ? ErrorReportSchedulePlanner.NextDelay(0, PollInterval, PollInterval, systemId: systemId)
+                    ? ErrorReportSchedulePlanner.NextDelay(0, PollInterval, PollInterval, stableSeed: systemId)
                     : ErrorReportSchedulePlanner.NextDelay(
-                        consecutiveFailures, RetryBaseInterval, MaxRetryDelay, systemId: systemId);
+                        consecutiveFailures, RetryBaseInterval, MaxRetryDelay, stableSeed: systemId);
 
                 // Liegt nach einem erfolgreichen Prüflauf ein Update bereit, wartet der naechste Lauf
                 // auf den Beginn des Wartungsfensters.

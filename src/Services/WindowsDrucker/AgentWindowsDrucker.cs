@@ -290,7 +290,7 @@ public sealed class AgentWindowsDrucker : BackgroundService
         {
             CorrelationId = auftrag.AuftragId,
             Type = "print.job.raw",
-            PayloadJson = JsonSerializer.Serialize(new { printer = kennung, paper_size = 0, job_id = dokument }),
+            PayloadJson = JsonSerializer.Serialize(new { printer = kennung, paper_size = 0, JobId = dokument }),
         };
         try
         {
