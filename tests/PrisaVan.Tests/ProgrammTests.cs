@@ -118,6 +118,33 @@ public class ProgrammTests(ProgrammFixture programm)
     }
 
     [Fact]
+    public void Beide_Rollen_starten_ihre_Hintergrunddienste()
+    {
+        static HashSet<Type> Gestartet(WebApplicationFactory<Program> fabrik) =>
+            fabrik.Services.GetServices<Microsoft.Extensions.Hosting.IHostedService>().Select(d => d.GetType()).ToHashSet();
+
+        Assert.Superset(PrisaVan.Services.Hintergrunddienste.Fuer(PrisaVan.Models.AppRolle.Server).ToHashSet(),
+            Gestartet(programm.Fabrik));
+
+        var server = Environment.GetEnvironmentVariable("PRISAVAN_DATA_DIR");
+        var client = Directory.CreateDirectory(Path.Combine(programm.Ordner, "client")).FullName;
+        File.WriteAllText(Path.Combine(client, "prisavan.json"), "{\"Role\":\"client\",\"CouchAdminPassword\":\"admin\"}");
+        Environment.SetEnvironmentVariable("PRISAVAN_DATA_DIR", client);
+        try
+        {
+            using var clientFabrik = programm.Fabrik.WithWebHostBuilder(_ => { });
+            clientFabrik.CreateClient().Dispose();
+            var dienste = Gestartet(clientFabrik);
+            Assert.Superset(PrisaVan.Services.Hintergrunddienste.Fuer(PrisaVan.Models.AppRolle.Client).ToHashSet(), dienste);
+            Assert.DoesNotContain(typeof(PrisaVan.Services.LocalPkiService), dienste);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PRISAVAN_DATA_DIR", server);
+        }
+    }
+
+    [Fact]
     public void Fehlende_Einstellungen_werden_im_Datenordner_angelegt()
     {
         var datei = Path.Combine(programm.Ordner, "daten", "prisavan.json");
