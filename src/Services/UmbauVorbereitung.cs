@@ -20,16 +20,13 @@ public static class UmbauVorbereitung
     public static void Schreiben(VorbereitungsStand stand, Action<string> warnung)
     {
         var ziel = StatusPfad;
-        var zwischen = ziel + ".neu";
         try
         {
-            File.WriteAllText(zwischen, JsonSerializer.Serialize(stand, new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(zwischen, ziel, overwrite: true);
+            ConfigService.SchreibeAtomar(ziel, JsonSerializer.Serialize(stand, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             warnung($"Statusdatei {ziel} nicht schreibbar ({ex.Message})");
-            try { File.Delete(zwischen); } catch (Exception) { /* bleibt liegen */ }
         }
     }
 }
