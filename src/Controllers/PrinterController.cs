@@ -756,9 +756,10 @@ public class PrinterController : ControllerBase
 
         // War der Drucker der Standard?
         var defaultResult = await _osTools.RunProgAsync("/usr/bin/lpstat", ["-d"]);
-        // Substring test on lpstat -d output that is not forced to LC_ALL=C. It is true whenever
-        // the old name appears anywhere in that output.
-        bool wasDefault = defaultResult.Output.Contains(request.OldName);
+        // lpstat -d nennt den Standard in jeder Sprache nach dem letzten „: “ seiner Zeile.
+        var standardZeile = defaultResult.Output.Trim();
+        var standardAb = standardZeile.LastIndexOf(": ", StringComparison.Ordinal);
+        bool wasDefault = standardAb >= 0 && standardZeile[(standardAb + 2)..] == request.OldName;
 
         // Alten Drucker entfernen
         var removeResult = await _osTools.RunProgAsync("/usr/sbin/lpadmin", ["-x", request.OldName]);

@@ -986,7 +986,17 @@ public sealed class CouchDbService : ICouchDbService
     {
         if (!_osTools.IsLinux)
             throw new PlatformNotSupportedException("Das CouchDB-Upgrade gibt es nur auf der Linux-Box.");
-        await _osTools.UpgradeApp("couchdb").ForEachAsync(observer.OnNext, ct);
+        // Wie bei ZenronoNextAktuell traegt die erste Zeile "quit N" den Exit-Code von pacman.
+        int? pacmanExit = null;
+        await _osTools.UpgradeApp("couchdb").ForEachAsync(zeile =>
+        {
+            observer.OnNext(zeile);
+            if (pacmanExit is null && zeile.StartsWith("quit ", StringComparison.Ordinal)
+                && int.TryParse(zeile.AsSpan(5).Trim(), out var exit))
+                pacmanExit = exit;
+        }, ct);
+        if (pacmanExit is not null and not 0)
+            throw new InvalidOperationException($"Das Update von CouchDB ist fehlgeschlagen (pacman endete mit Code {pacmanExit}).");
         if (!await WarteAufBereitschaftAsync(TimeSpan.FromMinutes(2), TimeSpan.FromSeconds(2), ct))
             throw new InvalidOperationException("CouchDB antwortet nach dem Upgrade nicht.");
         var angelegt = await EnsureSystemDatabasesAsync(ct);

@@ -110,6 +110,26 @@ public sealed class DruckerTests(ProgrammFixture programm) : IClassFixture<IppDr
         string Text() { lock (empfangen) return empfangen.ToString(); }
     }
 
+    [Fact]
+    public async Task UmbenennenLaesstDenStandardBeiEinemNamenDerImStandardSteckt()
+    {
+        try
+        {
+            foreach (var name in new[] { "bon", "bon2" })
+                Assert.True((await Rufe<object>("add", new { name, uri = "socket://127.0.0.9:9100" })).IsOk);
+            Assert.True((await Rufe<object>("setdefault/bon2")).IsOk);
+
+            Assert.True((await Rufe<object>("rename", new { oldName = "bon", newName = "bon3" })).IsOk);
+            Assert.False((await Eintrag("bon3"))!.IsDefault);
+            Assert.True((await Eintrag("bon2"))!.IsDefault);
+        }
+        finally
+        {
+            foreach (var name in new[] { "bon", "bon2", "bon3" })
+                await Rufe<object>("remove/" + name);
+        }
+    }
+
     [Theory]
     [InlineData("127.0.0.1", "ipp://127.0.0.1:631/ipp/print", "Kasse Bon80")]
     [InlineData("127.0.0.9", "socket://127.0.0.9:9100", "Netzwerkdrucker (RAW)")]

@@ -46,7 +46,7 @@ public class SchankTests(ProgrammFixture programm)
                         var stimmt = b[^1] == b[1..^1].Aggregate((byte)0, (x, y) => (byte)(x ^ y));
                         empfangen.TrySetResult(stimmt ? Encoding.ASCII.GetString(b[1..^2]) : "?");
                     }
-                    byte[] antwort = b[0] == 0x05 ? (offen ? [0x02, .. "0007x01200042y00001"u8] : [0x15]) : [0x06];
+                    byte[] antwort = b[0] == 0x05 ? (offen ? [0x02, .. "0007x01200042+00003"u8] : [0x15]) : [0x06];
                     await anlage.SendAsync(antwort, paket.RemoteEndPoint);
                 }
             }
@@ -65,7 +65,7 @@ public class SchankTests(ProgrammFixture programm)
         {
             var bei = await kasseBekam.WaitAsync(TimeSpan.FromSeconds(10));
             bei.Response.Close();
-            Assert.Equal("/rest/gastro/schank?p=42&k=7&t=12&c=1", bei.Request.Url!.PathAndQuery);
+            Assert.Equal("/rest/gastro/schank?p=42&k=7&t=12&c=3", bei.Request.Url!.PathAndQuery);
 
             using var box = new HttpClient();
             var antwort = await box.PostAsync($"http://127.0.0.1:{boxPort}/schank",
@@ -122,6 +122,7 @@ public class SchankTests(ProgrammFixture programm)
     [Theory]
     [InlineData("Addimat", "06,023030373030303132303030343230303030322D", "05,024B0348,06", -2)]
     [InlineData("Gruber", "0230303037783031323030303432793030303031", "05,06", 1)]
+    [InlineData("Gruber", "02303030377830313230303034322D3030303033", "05,06", -3)]
     [InlineData("Hogatron", "303037303432303132", "45,52", 1)]
     public async Task Buchung_der_Anlage_wird_gelesen_und_bestaetigt(string name, string antworten, string erwartet, int anzahl)
     {

@@ -139,6 +139,16 @@ public sealed class ZenronoTests(ProgrammFixture programm) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task CouchDB_Upgrade_endet_mit_Fehler_wenn_pacman_scheitert()
+    {
+        var c = Controller();
+        Assert.True(Wert(c.UpgradeSystem()).IsOk);
+        var protokoll = Wert(await c.WaitForComplete());
+        Assert.Contains("ERROR: Das Update von CouchDB ist fehlgeschlagen (pacman endete mit Code ", protokoll);
+        Assert.DoesNotContain("Upgrade von 1.7 vorbereitet", protokoll);
+    }
+
+    [Fact]
     public async Task Wlan_Routen_laufen_durch_SystemController()
     {
         var suche = Wert(await Controller().ScanWifi());

@@ -121,7 +121,7 @@ public class GruberProtocol : ISchankProtocol
         try
         {
             var s = System.Text.Encoding.ASCII.GetString(data);
-            // Layout after STX: waiter 1-4, table 6-8, PLU 9-13, count 15-19, sign at 18.
+            // Layout after STX: waiter 1-4, table 6-8, PLU 9-13, sign at 14, count 15-19.
             if (s.Length < 20) return null;
 
             var booking = new PluBooking
@@ -133,7 +133,7 @@ public class GruberProtocol : ISchankProtocol
                 Date = DateTime.Now
             };
 
-            if (s.Length > 18 && s[18] == '-')
+            if (s[14] == '-')
             {
                 booking.Count = -booking.Count;
             }

@@ -155,8 +155,7 @@ namespace PrisaVan.Services.Schank
                 // Hosts containing ".zenrono" get https, and every other host gets plain http.
                 // The url is a bare host, optionally with a port, and has no scheme.
                 var protocol = url.Contains(".zenrono") ? "https" : "http";
-                // c is always 1, so the booking's Count is never sent. Each call books one unit.
-                var fullUrl = $"{protocol}://{url}/rest/gastro/schank?p={data.PLU}&k={data.Kellner}&t={data.Tisch}&c=1";
+                var fullUrl = $"{protocol}://{url}/rest/gastro/schank?p={data.PLU}&k={data.Kellner}&t={data.Tisch}&c={data.Count}";
                 
                 _schank.Verbose($"URL {fullUrl}");
                 
