@@ -7,7 +7,9 @@
 //   Migration des Mandanten (aus dem Hostnamen) ein, 409 MIGRATION_IN_PROGRESS solange eine laeuft;
 //   GET .../status meldet None, bis eine eingereiht ist, bei der ersten Abfrage danach Running (ein
 //   Alt-Dokument uebrig), ab der zweiten Completed (keins uebrig).
-// - Kern (Port von Kern.Adresse): GET api/v1/system/next-status — der Kern laeuft und baut nichts um.
+// - Kern (Port von Kern.Adresse): GET api/v1/system/next-status meldet den Stand, den der Start mitgibt
+//   (--NextStatus:NextActive=false --NextStatus:Converting=true --NextStatus:StatusKnown=... --NextStatus:Reason=...)
+//   oder PUT /stand-in/next-status (dieselben Felder) setzt; ohne Angabe laeuft der Kern und baut nichts um.
 using System.Collections.Concurrent;
 
 namespace Gegenstellen;
@@ -16,6 +18,15 @@ public static class Migration
 {
     public sealed record LizenzAnfrage(string? OnlineName, string? SyncLink);
     public sealed record AusloeseAnfrage(string? SyncLink);
+
+    /// <summary>Was der Kern auf next-status meldet.</summary>
+    public sealed class NextStand
+    {
+        public bool NextActive { get; set; } = true;
+        public bool Converting { get; set; }
+        public bool? StatusKnown { get; set; } = true;
+        public string? Reason { get; set; }
+    }
 
     private sealed class Lauf
     {
@@ -66,8 +77,10 @@ public static class Migration
             });
         });
 
-        app.MapGet("/api/v1/system/next-status", () => Results.Json(new { nextActive = true, converting = false, statusKnown = true }))
-            .RequireHost($"*:{new Uri(Kern.Adresse).Port}");
+        var next = app.Configuration.GetSection("NextStatus").Get<NextStand>() ?? new NextStand();
+        var kern = app.MapGroup("").RequireHost($"*:{new Uri(Kern.Adresse).Port}");
+        kern.MapGet("/api/v1/system/next-status", () => Results.Json(next));
+        kern.MapPut("/stand-in/next-status", (NextStand neu) => Results.Json(next = neu));
     }
 
     /// <summary>Der Mandant ist die erste Stelle des Hostnamens (kasse1.next.zenrono.de → kasse1).</summary>

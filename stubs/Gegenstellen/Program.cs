@@ -7,7 +7,7 @@ namespace Gegenstellen;
 public static class Programm
 {
     /// <summary>Die Adressen, die PrisaVan anspricht, solange --urls nichts anderes sagt.</summary>
-    public static readonly string[] VorgabeAdressen = [Kern.Adresse, Kassenserver.Adresse, Lizenzserver.Adresse, Updateserver.Adresse, AgentCloud.Adresse, WhatsAppBruecke.Adresse];
+    public static readonly string[] VorgabeAdressen = [Kern.Adresse, Kassenserver.Adresse, Lizenzserver.Adresse, Updateserver.Adresse, AgentCloud.Adresse, WhatsAppBruecke.Adresse, Demo.Adresse];
 
     public static void Main(string[] args) => Bauen(args).Run();
 
@@ -30,11 +30,13 @@ public static class Programm
         Tse.Abbilden(app);
         Kassenserver.Abbilden(app);
         Lizenzserver.Abbilden(app);
+        Telemetrie.Abbilden(app);
         Betriebsruhe.Abbilden(app);
         Updateserver.Abbilden(app);
         AgentCloud.Abbilden(app);
         WhatsAppBruecke.Abbilden(app);
         Migration.Abbilden(app);
+        Demo.Abbilden(app);
         return app;
     }
 }
