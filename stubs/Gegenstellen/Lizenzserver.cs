@@ -26,6 +26,7 @@ public static class Lizenzserver
         });
     }
 
-    private static IResult Ablehnung(int status, string code, string text) =>
+    /// <summary>Die Ablehnung in der Antwort-Huelle der Cloud (auch fuer Telemetrie und Migration).</summary>
+    internal static IResult Ablehnung(int status, string code, string text) =>
         Results.Json(new { success = false, errorCode = code, errorMessage = text }, statusCode: status);
 }

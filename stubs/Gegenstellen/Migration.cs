@@ -40,8 +40,8 @@ public static class Migration
         var lizenz = app.MapGroup("/api/v1/migration").RequireHost($"*:{new Uri(Lizenzserver.Adresse).Port}");
         lizenz.MapPost("/{aufruf:regex(^(db-config|pre-migration-backup|switch-to-next|revert-to-web)$)}", (string aufruf, LizenzAnfrage a) =>
             string.IsNullOrWhiteSpace(a.OnlineName) || string.IsNullOrWhiteSpace(a.SyncLink)
-                ? Ablehnung(StatusCodes.Status400BadRequest, "INVALID_REQUEST", $"{aufruf}: OnlineName und SyncLink sind nötig.")
-                : Ablehnung(StatusCodes.Status404NotFound, "LICENSE_NOT_FOUND",
+                ? Lizenzserver.Ablehnung(StatusCodes.Status400BadRequest, "INVALID_REQUEST", $"{aufruf}: OnlineName und SyncLink sind nötig.")
+                : Lizenzserver.Ablehnung(StatusCodes.Status404NotFound, "LICENSE_NOT_FOUND",
                     $"{aufruf}: Zum Mandanten {a.OnlineName} ist keine Lizenz hinterlegt."));
 
         var laeufe = new ConcurrentDictionary<string, Lauf>(StringComparer.OrdinalIgnoreCase);
@@ -49,12 +49,12 @@ public static class Migration
         cloud.MapPost("/migrate", (HttpContext http, AusloeseAnfrage a) =>
         {
             if (string.IsNullOrWhiteSpace(a.SyncLink))
-                return Ablehnung(StatusCodes.Status401Unauthorized, "SYNC_LINK_MISSING", "Ohne SyncLink keine Migration.");
+                return Lizenzserver.Ablehnung(StatusCodes.Status401Unauthorized, "SYNC_LINK_MISSING", "Ohne SyncLink keine Migration.");
             var mandant = Mandant(http);
             lock (laeufe)
             {
                 if (laeufe.TryGetValue(mandant, out var laufend) && laufend.CompletedAt is null)
-                    return Ablehnung(StatusCodes.Status409Conflict, "MIGRATION_IN_PROGRESS", $"Die Migration von {mandant} läuft bereits.");
+                    return Lizenzserver.Ablehnung(StatusCodes.Status409Conflict, "MIGRATION_IN_PROGRESS", $"Die Migration von {mandant} läuft bereits.");
                 laeufe[mandant] = new Lauf();
             }
             return Results.Json(new { success = true, data = new { queued = true } });
@@ -85,7 +85,4 @@ public static class Migration
 
     /// <summary>Der Mandant ist die erste Stelle des Hostnamens (kasse1.next.zenrono.de → kasse1).</summary>
     private static string Mandant(HttpContext http) => http.Request.Host.Host.Split('.')[0];
-
-    private static IResult Ablehnung(int status, string code, string text) =>
-        Results.Json(new { success = false, errorCode = code, errorMessage = text }, statusCode: status);
 }

@@ -28,12 +28,12 @@ public static class Telemetrie
             }
             catch (Exception ex) when (ex is JsonException or InvalidOperationException)
             {
-                return Ablehnung($"Der Stapel ist nicht lesbar: {ex.Message}");
+                return Lizenzserver.Ablehnung(StatusCodes.Status400BadRequest, "INVALID_REQUEST", $"Der Stapel ist nicht lesbar: {ex.Message}");
             }
             if (s is null || string.IsNullOrWhiteSpace(s.OnlineName) || string.IsNullOrWhiteSpace(s.SystemId)
                 || s.Events is not { Count: > 0 } ereignisse
                 || ereignisse.Any(e => e is null || string.IsNullOrWhiteSpace(e.Level) || e.Message is null))
-                return Ablehnung("Ein Stapel braucht OnlineName, SystemId und Ereignisse mit Level und Meldung.");
+                return Lizenzserver.Ablehnung(StatusCodes.Status400BadRequest, "INVALID_REQUEST", "Ein Stapel braucht OnlineName, SystemId und Ereignisse mit Level und Meldung.");
 
             empfangen.Enqueue(new { empfangenUtc = DateTime.UtcNow, stapel = s });
             return Results.Json(new { success = true, data = new { accepted = ereignisse.Count } });
@@ -41,7 +41,4 @@ public static class Telemetrie
 
         lizenz.MapGet("/stand-in/telemetrie", () => Results.Json(empfangen.ToArray()));
     }
-
-    private static IResult Ablehnung(string text) =>
-        Results.Json(new { success = false, errorCode = "INVALID_REQUEST", errorMessage = text }, statusCode: StatusCodes.Status400BadRequest);
 }
