@@ -353,7 +353,7 @@ public class UsbIpController : ControllerBase
             return;
         }
 
-        if (unitStatus.Enabled || await TryStartUnitAsync("usbipd"))
+        if (await TryStartUnitAsync("usbipd"))
         {
             return;
         }
