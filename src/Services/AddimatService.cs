@@ -296,6 +296,15 @@ public class AddimatService : INfcReader, IDisposable
                     if (ex is IOException or InvalidOperationException)
                     {
                         _logger.LogWarning("Addimat reader disconnected");
+                        var lostPort = Interlocked.Exchange(ref _serialPort, null);
+                        try
+                        {
+                            lostPort?.Dispose();
+                        }
+                        catch (Exception disposeEx)
+                        {
+                            _logger.LogDebug(disposeEx, "Error closing serial port");
+                        }
                         break;
                     }
                 }
