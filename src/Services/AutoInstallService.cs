@@ -139,7 +139,7 @@ public class AutoInstallService : IHostedService
 
 			try
 			{
-				await _systemInstallService.InstallSystem(false, is915).ForEachAsync(async (message) =>
+				await _systemInstallService.InstallSystem(false, is915).Select(message => Observable.FromAsync(async () =>
 				{
 					// Fortschrittsmeldungen (#PROGRESS:<0-100>) überschreiben eine Zeile am Bildschirm;
 					// ein negativer Fortschritt beendet den Fortschrittsbalken.
@@ -185,7 +185,7 @@ public class AutoInstallService : IHostedService
 							await WriteTtyLineAsync($"  {message}");
 						}
 					}
-				});
+				})).Concat().DefaultIfEmpty();
 			}
 			catch (Exception ex)
 			{
