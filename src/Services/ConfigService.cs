@@ -425,9 +425,13 @@ public partial class ConfigService : IConfigService, IDisposable
     /// </summary>
     public bool TrySave(AppConfig config)
     {
-        if (!SchreibeConfig(config, out var json))
+        string? json;
+        lock (_aenderungsSperre)
         {
-            return false;
+            if (!SchreibeConfig(config, out json))
+            {
+                return false;
+            }
         }
         Melde(json);
         return true;
