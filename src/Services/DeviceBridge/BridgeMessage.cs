@@ -56,6 +56,7 @@ public sealed record BridgeMessage(BridgeOp Op)
         {
             using JsonDocument doc = JsonDocument.Parse(json);
             JsonElement root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) { return false; }
             if (!root.TryGetProperty("op", out JsonElement opVal) || opVal.ValueKind != JsonValueKind.String)
             {
                 fehlerCode = "missing:op";
@@ -81,7 +82,7 @@ public sealed record BridgeMessage(BridgeOp Op)
                 case BridgeOp.Open:
                     // Die Version des Rahmens selbst — eine fremde oder fehlende wird abgewiesen,
                     // bevor sie eine Schnittstelle oeffnet.
-                    int version = root.TryGetProperty("v", out JsonElement ve) && ve.TryGetInt32(out int verKlaer) ? verKlaer : 0;
+                    int version = root.TryGetProperty("v", out JsonElement ve) && ve.ValueKind == JsonValueKind.Number && ve.TryGetInt32(out int verKlaer) ? verKlaer : 0;
                     if (version != Version)
                     {
                         fehlerCode = version == 0 ? "missing:v" : "badversion";
@@ -145,7 +146,7 @@ public sealed record BridgeMessage(BridgeOp Op)
     /// default instead of failing.
     /// </summary>
     private static int Zahl(JsonElement root, string name, int vorgabe) =>
-        root.TryGetProperty(name, out JsonElement e) && e.TryGetInt32(out int v) ? v : vorgabe;
+        root.TryGetProperty(name, out JsonElement e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out int v) ? v : vorgabe;
 
     /// <summary>Schreibt einen Rahmen als kompakten JSON-Text.</summary>
     public static string ToJson(BridgeMessage msg)
