@@ -83,7 +83,7 @@ public static class DeviceRegistry
             // `/dev/ttyUSBn` in die COM-Form — gleicher Port wie die Schankanlage sie
             // sieht (ADR-0014 §4).
             if (geraet.StartsWith("/dev/ttyUSB", StringComparison.Ordinal)
-                && int.TryParse(geraet[^1..], out var i))
+                && int.TryParse(geraet["/dev/ttyUSB".Length..], out var i))
                 return $"COM{i + 1}";
             return geraet;
         }
