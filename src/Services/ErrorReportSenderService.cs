@@ -180,7 +180,7 @@ namespace PrisaVan.Services
             {
                 response = await client.PostAsync(url, content, ct).ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }
