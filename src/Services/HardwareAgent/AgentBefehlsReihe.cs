@@ -120,6 +120,7 @@ public sealed class AgentBefehlsReihe : IAsyncDisposable
         var frist = _fristen(befehl);
         var platz = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         Task vorgaenger;
+        var auslaufGeplant = false;
         lock (_sperre)
         {
             if (_beendet)
@@ -226,6 +227,7 @@ public sealed class AgentBefehlsReihe : IAsyncDisposable
                 // before the next command may start. On shutdown the slot is freed at once.
                 if (vonCloudAbgebrochen && !_ende.IsCancellationRequested)
                 {
+                    auslaufGeplant = true;
                     _ = Task.Delay(AbbruchAuslauf).ContinueWith(
                         _ => platz.TrySetResult(),
                         CancellationToken.None,
@@ -275,7 +277,7 @@ public sealed class AgentBefehlsReihe : IAsyncDisposable
             abbruch.Dispose();
             // If the predecessor is still running after a failed start, the continuation
             // registered above frees the slot later.
-            if (vorgaenger.IsCompleted)
+            if (vorgaenger.IsCompleted && !auslaufGeplant)
             {
                 platz.TrySetResult();
             }
