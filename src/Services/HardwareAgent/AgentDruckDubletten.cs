@@ -118,7 +118,7 @@ public sealed class AgentDruckDubletten
             var ip = doc.RootElement.TryGetProperty("Ip", out var i) && i.ValueKind == JsonValueKind.String ? i.GetString() ?? "" : "";
             // A missing or non-integer port counts as 9100, so payloads with and without that
             // default give the same key.
-            var port = doc.RootElement.TryGetProperty("Port", out var p) && p.TryGetInt32(out var n) ? n : 9100;
+            var port = doc.RootElement.TryGetProperty("Port", out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var n) ? n : 9100;
             var jobId = doc.RootElement.TryGetProperty("JobId", out var j) && j.ValueKind == JsonValueKind.String ? j.GetString() : null;
             return (ip, port, jobId);
         }
