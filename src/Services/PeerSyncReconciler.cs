@@ -140,7 +140,7 @@ public class PeerSyncReconciler : BackgroundService
         {
             await ReconcileOnceAsync(ct);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // Cancellation is passed on so ExecuteAsync can end; all other errors only end this
             // run.
