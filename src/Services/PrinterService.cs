@@ -11,6 +11,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reactive.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -369,7 +370,6 @@ public class PrinterService : IDisposable
     private static async Task<byte?> QueryUsbStatusCoreAsync(string device, byte[] query, int timeoutMs)
     {
         FileStream? fs = null;
-        Task<int>? readTask = null;
         try
         {
             fs = new FileStream(device, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
@@ -377,16 +377,13 @@ public class PrinterService : IDisposable
             await fs.FlushAsync();
 
             var buf = new byte[1];
-            readTask = fs.ReadAsync(buf, 0, 1);
-            // The read is not cancelled on timeout; it is left running and observed in the finally
-            // block.
-            var done = await Task.WhenAny(readTask, Task.Delay(timeoutMs));
-            // Result is read only after the task finished without fault, so it does not block;
+            // A read on the device cannot be cancelled, so poll waits for the answer and the read
+            // starts only once a byte is there; no read is left behind to take a later answer.
+            var warten = new PollFd { Fd = (int)fs.SafeFileHandle.DangerousGetHandle(), Events = PollIn };
+            if (await Task.Run(() => poll(ref warten, 1, timeoutMs)) <= 0)
+                return null;
             // zero bytes read counts as no answer.
-            if (done == readTask && !readTask.IsFaulted && readTask.Result > 0)
-                return buf[0];
-
-            return null;
+            return await fs.ReadAsync(buf, 0, 1) > 0 ? buf[0] : null;
         }
         catch
         {
@@ -394,14 +391,22 @@ public class PrinterService : IDisposable
         }
         finally
         {
-            // Ein nicht abgewartetes ReadAsync wird beobachtet, damit keine
-            // UnobservedTaskException entsteht.
-            if (readTask is not null)
-                _ = readTask.ContinueWith(static t => _ = t.Exception,
-                    TaskScheduler.Default);
             fs?.Dispose();
         }
     }
+
+    private const short PollIn = 1;
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct PollFd
+    {
+        public int Fd;
+        public short Events;
+        public short Revents;
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int poll(ref PollFd fds, nuint nfds, int timeout);
 
     private static Task<byte?> QuerySerialStatusAsync(string device, int baud, byte[] query, int timeoutMs) =>
         DeviceLock.RunExclusiveAsync(device, () => Task.FromResult(QuerySerialStatusCore(device, baud, query, timeoutMs)));

@@ -201,6 +201,30 @@ public sealed class DruckRegelnTests : IDisposable
         Assert.False(bruecke.IstOffen(9101));
     }
 
+    [Fact]
+    public void StatusabfrageBekommtDieAntwortAuchNachEinerUnbeantworteten()
+    {
+        using var drucker = new Pty();
+        File.CreateSymbolicLink(Path.Combine(Directory.CreateDirectory(Path.Combine(_wurzel, "dev", "usb")).FullName, "lp1"), drucker.Anlage);
+        using var config = new ConfigService(NullLogger<ConfigService>.Instance, Path.Combine(_wurzel, "prisavan.json"));
+        using var bruecke = new PrinterService(NullLogger<PrinterService>.Instance, config, _wurzel, new DruckGeraeteSignal());
+        using var kasse = new TcpClient("127.0.0.1", 9101) { ReceiveTimeout = 5000 };
+        var strom = kasse.GetStream();
+        var antwort = new byte[1];
+
+        // Die erste Abfrage beantwortet der Drucker nicht: die Kasse bekommt den Vorgabestatus.
+        strom.Write([0x10, 0x04, 1]);
+        strom.ReadExactly(antwort);
+        Assert.Equal([0x10, 0x04, 1], drucker.Lies(3));
+        Assert.Equal(0x16, antwort[0]);
+
+        strom.Write([0x10, 0x04, 1]);
+        drucker.Lies(3);
+        drucker.Gegenstelle.Write([0x12]);
+        strom.ReadExactly(antwort);
+        Assert.Equal(0x12, antwort[0]);
+    }
+
     [Theory]
     [InlineData(0, 0, 0)]
     [InlineData(1, 0, 150)]
