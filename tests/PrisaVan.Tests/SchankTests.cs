@@ -119,6 +119,17 @@ public class SchankTests(ProgrammFixture programm)
         Assert.Equal(erwartet, string.Join(",", gesendet));
     }
 
+    [Fact]
+    public async Task Hogatron_ohne_Mengenfeld_bucht_Einheit_fuer_Einheit_und_wiederholt_nur_die_offenen()
+    {
+        var gesendet = new List<string>();
+        var p = Protokoll("Hogatron", 2, gesendet, "52", "46", "52", "52");
+        var buchung = new PluBooking { Kellner = 7, PLU = 42, Count = 3 };
+        Assert.False(await p.SendBookingAsync(buchung));
+        Assert.True(await p.SendBookingAsync(buchung));
+        Assert.Equal("4B303432,4B303432,4B303432,4B303432", string.Join(",", gesendet));
+    }
+
     [Theory]
     [InlineData("Addimat", "06,023030373030303132303030343230303030322D", "05,024B0348,06", -2)]
     [InlineData("Gruber", "0230303037783031323030303432793030303031", "05,06", 1)]

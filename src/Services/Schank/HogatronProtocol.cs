@@ -83,7 +83,7 @@ public class HogatronProtocol : ISchankProtocol
                 return true;
             }
 
-            if (!_config.UseCount)
+            if (!_config.UseCount || _config.Mode == 2)
             {
                 return await SendBookingSingleAsync(booking);
             }
@@ -103,7 +103,7 @@ public class HogatronProtocol : ISchankProtocol
         var sentCount = 0;
 
         // Without count support the booking is sent as repeated single units; any failure stops
-        // the loop and returns false, so units already sent would be resent on retry.
+        // the loop and returns false, leaving only the units not yet sent in the booking's count.
         while (sentCount < targetCount)
         {
             var singleBooking = new PluBooking
@@ -111,11 +111,18 @@ public class HogatronProtocol : ISchankProtocol
                 PLU = booking.PLU,
                 Kellner = booking.Kellner,
                 Tisch = booking.Tisch,
-                Count = booking.Count > 0 ? 1 : -1
+                Count = booking.Count > 0 ? 1 : -1,
+                ErrorCount = booking.ErrorCount
             };
 
             var result = await SendBookingWithCountAsync(singleBooking);
-            if (!result) return false;
+            booking.ErrorCount = singleBooking.ErrorCount;
+            if (!result)
+            {
+                booking.Count = singleBooking.Count * (targetCount - sentCount);
+                return false;
+            }
+            if (!singleBooking.IsDone) return true;
             sentCount++;
         }
 
