@@ -72,6 +72,16 @@ public class SchankService : IDisposable
             }
         }
 
+        // Remove dispensers that no longer have a config
+        var obsolete = _dispensers
+            .Where(d => !config.Schankanlagen.Any(c => c.TcpPort == d.Config.TcpPort))
+            .ToList();
+        foreach (var dispenser in obsolete)
+        {
+            dispenser.Dispose();
+            _dispensers.Remove(dispenser);
+        }
+
         // Create new dispensers if needed
         while (_dispensers.Count < config.SchankCount)
         {
