@@ -248,12 +248,14 @@ namespace PrisaVan.Services.Schank
 
             try
             {
+                TaskCompletionSource<byte[]?> tcs;
                 lock (_lockObj)
                 {
                     _receiveBuffer.Clear();
                     // A new TaskCompletionSource replaces any pending one. A second concurrent
                     // send would leave the first waiter to be released only by its own 5 s cancel.
-                    _responseTask = new TaskCompletionSource<byte[]?>();
+                    tcs = new TaskCompletionSource<byte[]?>();
+                    _responseTask = tcs;
                     _timeoutDate = DateTime.Now.AddMilliseconds(_config.SendTimeOut > 0 ? _config.SendTimeOut : 2000);
                     _inUse = true;
                 }
@@ -280,12 +282,15 @@ namespace PrisaVan.Services.Schank
                     {
                         lock (_lockObj)
                         {
-                            _inUse = false;
-                            _responseTask?.TrySetResult(null);
+                            if (_responseTask == tcs)
+                            {
+                                _inUse = false;
+                            }
+                            tcs.TrySetResult(null);
                         }
                     });
 
-                    return await _responseTask.Task;
+                    return await tcs.Task;
                 }
                 catch (OperationCanceledException)
                 {
