@@ -177,6 +177,21 @@ public class UfwService : IUfwService
             return true;
         }
 
+        if (_lastConfig.DruckportsNurLan != newConfig.DruckportsNurLan)
+        {
+            return true;
+        }
+
+        if (!(_lastConfig.SyncServer ?? []).SequenceEqual(newConfig.SyncServer ?? []))
+        {
+            return true;
+        }
+
+        if (!(_lastConfig.AutoSyncPeers ?? []).Select(p => p.Ip).SequenceEqual((newConfig.AutoSyncPeers ?? []).Select(p => p.Ip)))
+        {
+            return true;
+        }
+
         return false;
     }
 
@@ -475,8 +490,8 @@ public class UfwService : IUfwService
     /// <summary>Prüft, ob der UFW aktiv ist.</summary>
     public async Task<bool> IsEnabledAsync()
     {
-        // Unlike the other calls this one runs ufw without sudo.
-        var status = await _osTools.RunProgAsync("ufw", ["status"]);
+        // Like the other calls this one runs ufw via sudo.
+        var status = await _osTools.RunProgAsync("sudo", ["ufw", "status"]);
         return status.Output.Contains("Status: active");
     }
 

@@ -84,6 +84,16 @@ public class UfwTests
         ], os.Kopie());
     }
 
+    [Fact]
+    public void Neue_Sync_Peers_und_Server_bauen_die_Regeln_neu()
+    {
+        var (dienst, _) = Dienst(new AppConfig());
+        dienst.SetzeLetztenStand(new AppConfig());
+        Assert.True(dienst.NeedsUpdate(new AppConfig { AutoSyncPeers = [new AutoSyncPeer { Ip = "10.1.1.2" }] }));
+        Assert.True(dienst.NeedsUpdate(new AppConfig { SyncServer = ["10.1.1.1"] }));
+        Assert.False(dienst.NeedsUpdate(new AppConfig()));
+    }
+
     [Theory]
     [InlineData("4001", "Status: active\n22,80,443,4001/tcp  ALLOW  Anywhere\n", "status")]  // Schank-Port fehlt: trotzdem an
     [InlineData("4001", "Status: active\n22,80,443/tcp  ALLOW IN  10.0.0.0/8\n", "--force disable")]  // nicht fuer Anywhere offen: wieder aus
