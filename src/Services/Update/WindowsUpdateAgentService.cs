@@ -388,7 +388,7 @@ public class WindowsUpdateAgentService : BackgroundService
         {
             return await RunUpdateCycleOnceAsync(ct, manuell: false, installOnStartup: installOnStartup);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
