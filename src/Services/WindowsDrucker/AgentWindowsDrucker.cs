@@ -334,7 +334,7 @@ public sealed class AgentWindowsDrucker : BackgroundService
         // The printer name is read fresh from the current configuration, so a renamed printer
         // takes effect at once and a removed Kennung fails with a message.
         List<WindowsPrinterEintrag> drucker = _config.CurrentConfig.WindowsPrinters ?? new List<WindowsPrinterEintrag>();
-        WindowsPrinterEintrag? eintrag = drucker.FirstOrDefault(e => e.Kennung == kennung);
+        WindowsPrinterEintrag? eintrag = drucker.FirstOrDefault(e => e != null && e.Kennung == kennung);
         if (eintrag == null || string.IsNullOrWhiteSpace(eintrag.Name))
         {
             return Ergebnis(auftrag, false, $"Kennung {kennung} ist keinem Windows-Drucker zugeordnet.");
