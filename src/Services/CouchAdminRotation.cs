@@ -170,7 +170,7 @@ public class CouchAdminRotationHostedService : IHostedService
                     string.Join(", ", angelegt));
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
