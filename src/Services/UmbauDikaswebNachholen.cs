@@ -221,7 +221,7 @@ public sealed class UmbauDikaswebNachholen : IHostedService, IDisposable
 
             return true;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !abbruch.IsCancellationRequested)
         {
             // Cancellation is let through so the run loop can end on shutdown; every other
             // exception counts as a failed attempt and is retried.
