@@ -32,15 +32,15 @@ public sealed class CertificateController : ControllerBase {
         // 404.
         var pem = _pki.GetCaCertificatePem();
         if (pem is null) return NotFound();
-        var simple = _pki.Status.SiteId;
+        var siteId = _pki.Status.SiteId;
         // Only these fixed file names are served. Any other value of datei gives 404, so the route
         // parameter never reaches a file path.
         return datei switch {
             "zenrono-local-ca.crt" => File(Encoding.ASCII.GetBytes(pem), "application/x-x509-ca-cert", datei),
             "zenrono-local-ca.cer" => File(ZertifikatPaket.Der(pem), "application/pkix-cert", datei),
-            "zenrono-local-ca.mobileconfig" => File(ZertifikatPaket.MobileConfig(pem, simple), "application/x-apple-aspen-config", datei),
+            "zenrono-local-ca.mobileconfig" => File(ZertifikatPaket.MobileConfig(pem, siteId), "application/x-apple-aspen-config", datei),
             "zenrono-ca-installieren.cmd" => File(Encoding.ASCII.GetBytes(ZertifikatPaket.WindowsSkript()), "application/octet-stream", datei),
-            "zenrono-zertifikate.zip" => File(ZertifikatPaket.Zip(pem, simple), "application/zip", datei),
+            "zenrono-zertifikate.zip" => File(ZertifikatPaket.Zip(pem, siteId), "application/zip", datei),
             _ => NotFound(),
         };
     }

@@ -69,11 +69,11 @@ public class PrinterController : ControllerBase
             {
                 // -S ist ein Schreibvorgang auf der Pacman-Datenbank: einen fremden pacman-Lauf
                 // kurz abwarten, bei Timeout beim nächsten Aufruf erneut versuchen.
-                var fei = await PacmanSperre.PacmanSperreAbwartenAsync(
+                var frei = await PacmanSperre.PacmanSperreAbwartenAsync(
                     _osTools, takt: CupsSperrTakt, versuche: CupsSperrVersuche);
                 // If the package database stays locked, the method returns without enabling or
                 // starting CUPS. The next call tries again.
-                if (!fei)
+                if (!frei)
                 {
                     _logger.LogWarning("CUPS nicht installiert und ein anderer pacman-Lauf hält die Paket-Datenbank — " +
                                        "Installation beim nächsten Aufruf des Druckerdialogs");

@@ -72,11 +72,11 @@ public class WhatsAppEingangController : ControllerBase
             return StatusCode(403, new { fehler = "nicht_aktiv" });
         }
 
-        var stattViel = Request.Headers["X-Agent-Secret"].ToString();
+        var gesendetesGeheimnis = Request.Headers["X-Agent-Secret"].ToString();
         // FixedTimeEquals compares in time independent of where the bytes first differ; a missing
         // header becomes an empty string and fails the comparison.
         if (!CryptographicOperations.FixedTimeEquals(
-            Encoding.UTF8.GetBytes(geheimnis), Encoding.UTF8.GetBytes(stattViel)))
+            Encoding.UTF8.GetBytes(geheimnis), Encoding.UTF8.GetBytes(gesendetesGeheimnis)))
         {
             return Unauthorized(new { fehler = "unauthorized" });
         }

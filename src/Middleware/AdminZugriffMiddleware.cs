@@ -35,11 +35,11 @@ public class AdminZugriffMiddleware
 
     public async Task InvokeAsync(HttpContext context)
     {
-        var sicht = context.Request.Path.Value;
+        var pfad = context.Request.Path.Value;
         var methode = context.Request.Method;
 
         // 1. Netzentscheid: destruktive Routen nur von Loopback, eigenem Netz oder Tunnel.
-        if (AdminZugriffPolicy.IstDestruktiv(sicht, methode))
+        if (AdminZugriffPolicy.IstDestruktiv(pfad, methode))
         {
             // Behind a local proxy the connection comes from loopback, so only then is x-real-ip
             // used to judge the real caller.
@@ -59,7 +59,7 @@ public class AdminZugriffMiddleware
         }
 
         // Herkunftsschranke (AdminHerkunftPolicy) fuer geschuetzte Routen.
-        var geschuetzteRoute = AdminHerkunftPolicy.GeschuetzteRoute(sicht, methode);
+        var geschuetzteRoute = AdminHerkunftPolicy.GeschuetzteRoute(pfad, methode);
         // A null route means the origin check does not apply to this request.
         if (geschuetzteRoute != null)
         {
@@ -81,7 +81,7 @@ public class AdminZugriffMiddleware
         }
 
         // 2. Kassenwege mit Herkunftspruefung.
-        if (AdminHerkunftPolicy.IstKassenwegMitHerkunftspruefung(sicht, methode))
+        if (AdminHerkunftPolicy.IstKassenwegMitHerkunftspruefung(pfad, methode))
         {
             var gesendet = context.Request.Headers.Origin.ToString();
             var fetchSite = context.Request.Headers["Sec-Fetch-Site"].ToString();
@@ -97,7 +97,7 @@ public class AdminZugriffMiddleware
                 // The route name is found again only for the log line; the decision itself was
                 // already made.
                 _logger.LogWarning("Admin-API: {Methode} {Pfad} (Kassenweg) aus fremder Herkunft abgewiesen (Origin {Origin}, Sec-Fetch-Site {SecFetchSite}, Host {Host})",
-                    methode, AdminZugriffPolicy.Treffer(sicht ?? "", methode, AdminHerkunftPolicy.KassenwegeMitHerkunftspruefung), FuersLog(gesendet), FuersLog(fetchSite),
+                    methode, AdminZugriffPolicy.Treffer(pfad ?? "", methode, AdminHerkunftPolicy.KassenwegeMitHerkunftspruefung), FuersLog(gesendet), FuersLog(fetchSite),
                     FuersLog(context.Request.Headers.Host.ToString()));
                 context.Response.StatusCode = StatusCodes.Status403Forbidden;
                 await context.Response.WriteAsJsonAsync(new

@@ -228,8 +228,8 @@ internal static class BaltechBrp
         byte id = 0;
         for (var i = 0; i < d.Length;)
         {
-            var lk = d[i];
-            if (lk == 0xFE) // Langes Item
+            var praefix = d[i];
+            if (praefix == 0xFE) // Langes Item
             {
                 if (i + 1 >= d.Length)
                 {
@@ -242,7 +242,7 @@ internal static class BaltechBrp
                 continue;
             }
             // A size code of 3 means four data bytes, not three.
-            var n = (lk & 0b11) == 3 ? 4 : lk & 0b11;
+            var n = (praefix & 0b11) == 3 ? 4 : praefix & 0b11;
             // An item whose data would run past the end stops the parse, keeping what was counted
             // so far.
             if (i + n >= d.Length && n > 0)
@@ -255,7 +255,7 @@ internal static class BaltechBrp
                 // Item data is little-endian.
                 wert |= (uint)d[i + 1 + k] << (8 * k);
             }
-            switch (lk & 0b1111_1100)
+            switch (praefix & 0b1111_1100)
             {
                 case 0x74:
                     groesse = (int)wert;

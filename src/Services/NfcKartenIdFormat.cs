@@ -43,14 +43,14 @@ public static class NfcKartenIdFormat
     public static string Zah(string kartenId)
     {
         var bereinigt = CardIdNormalizer.Normalize(kartenId);
-        var stil = (kartenId ?? "").Trim().ToLowerInvariant();
+        var kennung = (kartenId ?? "").Trim().ToLowerInvariant();
 
-        if (stil.Length != 8)
+        if (kennung.Length != 8)
         {
             return bereinigt;
         }
 
-        foreach (var c in stil)
+        foreach (var c in kennung)
         {
             if (c is not ((>= '0' and <= '9') or (>= 'a' and <= 'f')))
             {
@@ -59,10 +59,10 @@ public static class NfcKartenIdFormat
         }
 
         var gedreht = string.Concat(
-            stil.Substring(6, 2),
-            stil.Substring(4, 2),
-            stil.Substring(2, 2),
-            stil.Substring(0, 2));
+            kennung.Substring(6, 2),
+            kennung.Substring(4, 2),
+            kennung.Substring(2, 2),
+            kennung.Substring(0, 2));
         return CardIdNormalizer.Normalize(gedreht).ToUpperInvariant();
     }
 

@@ -114,8 +114,8 @@ public static class NfcPortWahl
         return slots.Select(name=>{
             if(!bekannt)return new AuswahlEintrag(name,null,null,name,"Die Anschlüsse dieses PCs sind gerade nicht lesbar — ob hier ein Baltech-Leser hängt, ist unbekannt.");
             var vorhanden=wirklich.Contains(name,StringComparer.OrdinalIgnoreCase);
-            var nurbalt=vorhanden&&IstBaltechPort(name,baltech);
-            if(nurbalt)return new AuswahlEintrag(name,true,true,$"{name} — Baltech-Leser erkannt",null);
+            var istBaltech=vorhanden&&IstBaltechPort(name,baltech);
+            if(istBaltech)return new AuswahlEintrag(name,true,true,$"{name} — Baltech-Leser erkannt",null);
             if(vorhanden)return new AuswahlEintrag(name,true,false,$"{name} — kein Baltech-Leser erkannt",
                 $"An {name} wurde kein Baltech-Leser erkannt. Hängt hier das EC-Terminal oder ein anderes Gerät, diesen Anschluss nicht wählen. Nur für einen älteren Leser an einem USB-Seriell-Adapter.");
             return new AuswahlEintrag(name,false,false,$"{name} — nicht vorhanden",

@@ -28,9 +28,9 @@ internal static class NginxAktivierung
         {
             // Cancellation is checked before every command, and every command runs through sudo.
             ct.ThrowIfCancellationRequested();
-            var MyResult=await osTools.RunProgAsync("/usr/bin/sudo",[.. args]);
-            if(MyResult.ExitCode!=0)
-                throw new InvalidOperationException($"nginx: {string.Join(" ",args)} fehlgeschlagen (Exit {MyResult.ExitCode}): {MyResult.Error}");
+            var ergebnis=await osTools.RunProgAsync("/usr/bin/sudo",[.. args]);
+            if(ergebnis.ExitCode!=0)
+                throw new InvalidOperationException($"nginx: {string.Join(" ",args)} fehlgeschlagen (Exit {ergebnis.ExitCode}): {ergebnis.Error}");
         }
     }
 }

@@ -307,15 +307,15 @@ public class PrinterService : IDisposable
             return;
         }
 
-        int frei = 0;
-        while (frei < count)
+        int pos = 0;
+        while (pos < count)
         {
-            var b = buffer[frei];
+            var b = buffer[pos];
             // A status query needs all three bytes in this block; a DLE EOT split across two reads
             // is not recognized and its bytes go into the print buffer as data.
-            if (b == 0x10 && frei + 2 < count && buffer[frei + 1] == 0x04)
+            if (b == 0x10 && pos + 2 < count && buffer[pos + 1] == 0x04)
             {
-                var n = buffer[frei + 2];
+                var n = buffer[pos + 2];
                 // Only n from 1 to 4 counts as a status query; any other third byte leaves the
                 // 0x10 to be copied as print data and scanning continues at the next byte.
                 if (n >= 1 && n <= 4)
@@ -330,12 +330,12 @@ public class PrinterService : IDisposable
                         var antwort = answer ?? DefaultStatus(n);
                         await stream.WriteAsync(new[] { antwort }, 0, 1);
                     }
-                    frei += 3;
+                    pos += 3;
                     continue;
                 }
             }
             printBuffer.WriteByte(b);
-            frei++;
+            pos++;
         }
     }
 

@@ -87,9 +87,9 @@ public sealed class SelbstheilungsMelder : BackgroundService
         var wurzel = json.RootElement;
         // A file from an earlier boot is ignored, so findings are never logged again after a
         // reboot.
-        if (!wurzel.TryGetProperty("bootId", out var jObootB) || jObootB.GetString() != boot)
+        if (!wurzel.TryGetProperty("bootId", out var jBootId) || jBootId.GetString() != boot)
             return;
-        if (!wurzel.TryGetProperty("lauf", out var jLaufB) || !jLaufB.TryGetInt32(out var lauf))
+        if (!wurzel.TryGetProperty("lauf", out var jLauf) || !jLauf.TryGetInt32(out var lauf))
             return;
         var marke = "wache " + lauf;
         var schonGemeldet = GemeldetePhasen(boot);
@@ -119,7 +119,7 @@ public sealed class SelbstheilungsMelder : BackgroundService
         var boot = File.ReadAllText(_bootId).Trim();
         using var json = JsonDocument.Parse(File.ReadAllText(_bericht));
         var wurzel = json.RootElement;
-        if (!wurzel.TryGetProperty("bootId", out var jObooit) || jObooit.GetString() != boot)
+        if (!wurzel.TryGetProperty("bootId", out var jBootId) || jBootId.GetString() != boot)
             return false;
         if (!wurzel.TryGetProperty("phasen", out var jPhasen) || jPhasen.ValueKind != JsonValueKind.Object)
             return false;

@@ -14,13 +14,13 @@ public static class VpnGatewayAddress
 {
     public static string Resolve()
     {
-        var adresseIt = NetzAdressen.Lesen()
+        var tunAdresse = NetzAdressen.Lesen()
             .Where(n => n.Schnittstelle.StartsWith("tun", StringComparison.OrdinalIgnoreCase) && n.Status == OperationalStatus.Up)
             .FirstOrDefault(a => a.Adresse.AddressFamily == AddressFamily.InterNetwork);
 
-        return adresseIt.Adresse is null
+        return tunAdresse.Adresse is null
             ? "10.8.0.1"
-            : ResolveFor(adresseIt.Adresse, adresseIt.PraefixLaenge);
+            : ResolveFor(tunAdresse.Adresse, tunAdresse.PraefixLaenge);
     }
 
     internal static string ResolveFor(IPAddress address, int prefixLength)
@@ -35,7 +35,7 @@ public static class VpnGatewayAddress
 
         var bytes = address.GetAddressBytes();
         // The address bytes come in network order. Reversing them gives the value on a
-        // little-endian host, and line 575 reverses them back.
+        // little-endian host, and the return below reverses them back.
         uint value = BitConverter.ToUInt32(Enumerable.Reverse(bytes).ToArray(), 0);
         uint mask = uint.MaxValue << (32 - prefixLength);
         uint gateway = (value & mask) + 1;

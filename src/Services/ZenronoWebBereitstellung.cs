@@ -74,8 +74,8 @@ public sealed class ZenronoWebBereitstellung
                 {
                     // Prefers stderr for the failure text and falls back to stdout when stderr is
                     // empty.
-                    var decke = string.IsNullOrWhiteSpace(install.Error) ? install.Output?.Trim() : install.Error.Trim();
-                    log($"Fehler bei ZenronoWeb Installation: {decke}");
+                    var fehlertext = string.IsNullOrWhiteSpace(install.Error) ? install.Output?.Trim() : install.Error.Trim();
+                    log($"Fehler bei ZenronoWeb Installation: {fehlertext}");
                     return false;
                 }
             }

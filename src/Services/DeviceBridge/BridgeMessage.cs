@@ -82,7 +82,7 @@ public sealed record BridgeMessage(BridgeOp Op)
                 case BridgeOp.Open:
                     // Die Version des Rahmens selbst — eine fremde oder fehlende wird abgewiesen,
                     // bevor sie eine Schnittstelle oeffnet.
-                    int version = root.TryGetProperty("v", out JsonElement ve) && ve.ValueKind == JsonValueKind.Number && ve.TryGetInt32(out int verKlaer) ? verKlaer : 0;
+                    int version = root.TryGetProperty("v", out JsonElement ve) && ve.ValueKind == JsonValueKind.Number && ve.TryGetInt32(out int wert) ? wert : 0;
                     if (version != Version)
                     {
                         fehlerCode = version == 0 ? "missing:v" : "badversion";

@@ -26,7 +26,6 @@ public class BridgePairingClient
     private readonly HttpClient _http;
     private readonly ILogger<BridgePairingClient> _logger;
     private readonly IOsToolsService? _osTools;
-    private const StringComparison Egal = StringComparison.OrdinalIgnoreCase;
 
     public BridgePairingClient(IConfigService configService, IUfwService ufw, HttpClient http, ILogger<BridgePairingClient> logger, IOsToolsService? osTools = null)
     {
@@ -96,13 +95,13 @@ public class BridgePairingClient
             string body = await resp.Content.ReadAsStringAsync(ct);
             using JsonDocument? doc = JsonDocument.Parse(body);
             string? status = Feld(doc.RootElement, "status");
-            if (String.Equals(status, "rejected", Egal))
+            if (String.Equals(status, "rejected", StringComparison.OrdinalIgnoreCase))
             {
                 stand.Status = "abgelehnt";
                 Merken(stand);
                 return stand;
             }
-            if (!String.Equals(status, "confirmed", Egal)) { return stand; }
+            if (!String.Equals(status, "confirmed", StringComparison.OrdinalIgnoreCase)) { return stand; }
 
             // Das Geheimnis wird zuerst festgeschrieben und erst dann zum Server geschickt; ein schon
             // vorhandenes Geheimnis bleibt erhalten.
@@ -147,7 +146,7 @@ public class BridgePairingClient
         foreach (JsonProperty p in wurzel.EnumerateObject())
         {
             // The first name match wins, even if its value is not a string.
-            if (String.Equals(p.Name, name, Egal))
+            if (String.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))
             { return p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() : null; }
         }
         return null;

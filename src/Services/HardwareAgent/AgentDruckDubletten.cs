@@ -151,9 +151,9 @@ public sealed class AgentDruckDubletten
             if (!string.IsNullOrEmpty(ordner)) Directory.CreateDirectory(ordner);
             // Writing to a per-process temporary file and then moving it over the target keeps a
             // crash mid-write from leaving a half-written store.
-            var zwische = $"{_datei}.{Environment.ProcessId}.tmp";
-            File.WriteAllText(zwische, JsonSerializer.Serialize(_eintraege.Values.ToList()));
-            File.Move(zwische, _datei, overwrite: true);
+            var zwischen = $"{_datei}.{Environment.ProcessId}.tmp";
+            File.WriteAllText(zwischen, JsonSerializer.Serialize(_eintraege.Values.ToList()));
+            File.Move(zwischen, _datei, overwrite: true);
             if (_schreibfehlerSeit is not null)
             {
                 _schreibfehlerSeit = null;

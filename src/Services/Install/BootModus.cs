@@ -98,21 +98,21 @@ public static class BootModus
     public static IReadOnlyList<string> BootbarePartitionen(string sfdiskDump)
     {
         var bootbar = new List<string>();
-        foreach (var rohz in sfdiskDump.Split('\n'))
+        foreach (var rohZeile in sfdiskDump.Split('\n'))
         {
-            var zeile = rohz.Trim();
+            var zeile = rohZeile.Trim();
             // Expected lines look like "/dev/sda1 : start=2048, size=…, bootable". The device is
             // the part before " : ", and the flags are the comma-separated fields after it.
-            var knoten = zeile.IndexOf(" : ", StringComparison.Ordinal);
+            var trenner = zeile.IndexOf(" : ", StringComparison.Ordinal);
             // Header lines such as "label: dos" do not start with /dev/ and are skipped.
-            if (!zeile.StartsWith("/dev/", StringComparison.Ordinal) || knoten < 0) continue;
-            var felder = zeile[(knoten + 3)..].Split(',').Select(z => z.Trim()).ToList();
+            if (!zeile.StartsWith("/dev/", StringComparison.Ordinal) || trenner < 0) continue;
+            var felder = zeile[(trenner + 3)..].Split(',').Select(z => z.Trim()).ToList();
             // DOS: "bootable". GPT: "attrs=…" mit LegacyBIOSBootable — dieselbe
             // Markierung fuer den BIOS-Start.
             if (felder.Contains("bootable") ||
                 felder.Any(f => f.StartsWith("attrs=", StringComparison.Ordinal) &&
                                 f.Contains("LegacyBIOSBootable", StringComparison.Ordinal)))
-                bootbar.Add(zeile[..knoten].Trim());
+                bootbar.Add(zeile[..trenner].Trim());
         }
         return bootbar;
     }

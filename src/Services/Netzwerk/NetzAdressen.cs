@@ -53,15 +53,15 @@ public static class NetzAdressen
 
                 var Adressen = new List<NetzAdresse>();
                 var IpProperties = Netzwerkkarte.GetIPProperties();
-                foreach (var Cast in IpProperties.UnicastAddresses)
+                foreach (var Unicast in IpProperties.UnicastAddresses)
                 {
                     IPAddress? v4maske = null;
                     // IPv4Mask can throw for IPv6 addresses on some platforms; the address is
                     // still kept, only with a null mask.
-                    try { v4maske = Cast.IPv4Mask; }
+                    try { v4maske = Unicast.IPv4Mask; }
                     catch (Exception ex) when (ex is NotSupportedException or ArgumentException) { }
 
-                    Adressen.Add(new NetzAdresse(Name, Status, Cast.Address, Cast.PrefixLength, v4maske, Typ, Beschreibung));
+                    Adressen.Add(new NetzAdresse(Name, Status, Unicast.Address, Unicast.PrefixLength, v4maske, Typ, Beschreibung));
                 }
                 // Addresses are collected per adapter first, so an exception partway through one
                 // adapter adds none of its addresses.
