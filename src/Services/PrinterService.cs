@@ -379,7 +379,7 @@ public class PrinterService : IDisposable
             var buf = new byte[1];
             // A read on the device cannot be cancelled, so poll waits for the answer and the read
             // starts only once a byte is there; no read is left behind to take a later answer.
-            var warten = new PollFd { Fd = (int)fs.SafeFileHandle.DangerousGetHandle(), Events = PollIn };
+            var warten = new PollFd { Fd = (int)fs.SafeFileHandle.DangerousGetHandle(), Ereignisse = DatenDa };
             if (await Task.Run(() => poll(ref warten, 1, timeoutMs)) <= 0)
                 return null;
             // zero bytes read counts as no answer.
@@ -395,18 +395,18 @@ public class PrinterService : IDisposable
         }
     }
 
-    private const short PollIn = 1;
+    private const short DatenDa = 0x1; // POLLIN
 
     [StructLayout(LayoutKind.Sequential)]
     private struct PollFd
     {
         public int Fd;
-        public short Events;
-        public short Revents;
+        public short Ereignisse;
+        public short Antwort;
     }
 
     [DllImport("libc", SetLastError = true)]
-    private static extern int poll(ref PollFd fds, nuint nfds, int timeout);
+    private static extern int poll(ref PollFd fds, nuint anzahl, int fristMs);
 
     private static Task<byte?> QuerySerialStatusAsync(string device, int baud, byte[] query, int timeoutMs) =>
         DeviceLock.RunExclusiveAsync(device, () => Task.FromResult(QuerySerialStatusCore(device, baud, query, timeoutMs)));
