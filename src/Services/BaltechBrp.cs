@@ -69,7 +69,7 @@ internal static class BaltechBrp
         {
             return null;
         }
-        var b = (byte)r[0];
+        var b = r[0];
         var i = 1;
         ushort kommando;
 

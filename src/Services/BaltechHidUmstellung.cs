@@ -121,7 +121,7 @@ sealed class BaltechHidUmstellung
     HidUmstellErgebnis Einer(IBaltechHidKandidat k, IBaltechHidKanal kanal, bool ausdruecklich)
     {
         // 1) Antwortet der Leser über BRP? Die Nutzlast von GET_SYS_INFO liefert die Kennung.
-        var sys = Sende(kanal, k.Groessen, 4, Array.Empty<byte>(), KurzFristMs);
+        var sys = Sende(kanal, k.Groessen, BaltechBrp.SysGetInfo, Array.Empty<byte>(), KurzFristMs);
         if (sys is not { Fehler: false })
         {
             MeldeEinmal("stumm:" + k.Geraet, LogLevel.Warning,
@@ -136,14 +136,14 @@ sealed class BaltechHidUmstellung
         var name = Kennung(kennung) ?? k.Geraet;
         // 2) Welche Protokolle hat der Leser eingestellt? Jede andere Antwort als eine lesbare
         //    Liste oder Status 0x03 wird nicht geraten, sondern gemeldet.
-        var cfg = Sende(kanal, k.Groessen, 8, BaltechBrp.ProtokolleLesen(), KurzFristMs);
+        var cfg = Sende(kanal, k.Groessen, BaltechBrp.SysCfgGetValue, BaltechBrp.ProtokolleLesen(), KurzFristMs);
         byte[] protokolle;
         // The first payload byte gives the number of protocol bytes that follow. Take clamps it,
         // so a count larger than the payload yields only the bytes present.
         if (cfg is { Fehler: false, Nutzlast.Length: >= 1 })
             protokolle = cfg.Value.Nutzlast.Skip(1).Take(cfg.Value.Nutzlast[0]).ToArray();
-        else if (cfg is { Fehler: true, Status: 3 })
-            protokolle = new byte[] { 5 };
+        else if (cfg is { Fehler: true, Status: BaltechBrp.StatusCfgNichtGefunden })
+            protokolle = new byte[] { BaltechBrp.BrpHid };
         else
         {
             MeldeEinmal("cfg:" + name, LogLevel.Warning, $"Baltech-Leser {name}: Protokoll-Einstellung nicht lesbar ({(cfg is null ? "keine Antwort" : $"Status 0x{cfg.Value.Status:X2}")}) — keine Umstellung");
@@ -195,10 +195,10 @@ sealed class BaltechHidUmstellung
         // The attempt was already recorded before this send, so a reader that restarts or hangs
         // mid-write still counts toward MaxUmstellungen. A lost answer therefore cannot cause
         // endless retries.
-        var gesetzt = Sende(kanal, k.Groessen, 9,
-            BaltechBrp.ProtokolleSetzen(new byte[] { 3 }), SetzenFristMs);
+        var gesetzt = Sende(kanal, k.Groessen, BaltechBrp.SysCfgSetValue,
+            BaltechBrp.ProtokolleSetzen(new byte[] { BaltechBrp.BrpSerial }), SetzenFristMs);
         // Status 0x05 oder 0x0A: die Konfiguration ist geschützt — vermerken und nicht wiederholen.
-        if (gesetzt is { Fehler: true, Status: 0x05 or 0x0A })
+        if (gesetzt is { Fehler: true, Status: BaltechBrp.StatusCfgZugriffVerweigert or BaltechBrp.StatusCfgSicherheitscode })
         {
             // This overwrites the entry just written with the same count and time but the refused
             // flag set. Later automatic runs then stop at the Verweigert check instead of waiting
@@ -216,7 +216,7 @@ sealed class BaltechHidUmstellung
             return gesetzt is null ? HidUmstellErgebnis.KeineAntwort : HidUmstellErgebnis.Fehler;
         }
         // 4) Den Leser neu starten, damit das neue Protokoll wirkt.
-        Sende(kanal, k.Groessen, 3, Array.Empty<byte>(), KurzFristMs);
+        Sende(kanal, k.Groessen, BaltechBrp.SysReset, Array.Empty<byte>(), KurzFristMs);
         _logger.LogWarning(
             "Baltech-Leser {Kennung} ({Info}, {Geraet}) automatisch von Protokollen {Alt} auf BRP seriell umgestellt (Umstellung {Nr}) — Leser startet neu und meldet sich als serieller Port",
             name, kennung, k.Geraet, alt, (vorher?.Umstellungen ?? 0) + 1);
@@ -275,7 +275,7 @@ sealed class BaltechHidUmstellung
             // An answer with a non-matching command gives null from LeseAntwort and is skipped.
             // Only a status 0x40 error keeps waiting; any other error ends the wait and is
             // returned to the caller.
-            if (antwort is { } a && (!a.Fehler || a.Status != 0x40)) return antwort;   // 0x40: noch einmal warten
+            if (antwort is { } a && (!a.Fehler || a.Status != BaltechBrp.StatusCmdWork)) return antwort;   // 0x40: noch einmal warten
         }
     }
 

@@ -23,8 +23,8 @@ internal static class AutoUpdateFenster
     /// <paramref name="uebersteuert"/> (0–23) ersetzt beide (ADR-0010).</summary>
     internal static int StartStunde(bool istDisco, int? uebersteuert) =>
         uebersteuert is >= 0 and <= 23 ? uebersteuert.Value
-        : istDisco ? 9
-        : 6;
+        : istDisco ? StartDisco
+        : StartGastro;
 
     internal static (string Von, string Bis) Grenzen(int startStunde) =>
         ($"{startStunde:00}:00", $"{(startStunde + FensterBreiteStunden) % 24:00}:00");

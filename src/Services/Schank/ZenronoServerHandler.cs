@@ -66,8 +66,7 @@ namespace PrisaVan.Services.Schank
             // PLU 0 never enters the queue, so this probe booking is sent directly and counts in
             // no status figures.
             var testBooking = new PluBooking { PLU = 0, Kellner = 0, Tisch = 0 };
-            var success = await SendToServerAsync(serverUrl, testBooking);
-            return success;
+            return await SendToServerAsync(serverUrl, testBooking);
         }
 
         /// <summary>
