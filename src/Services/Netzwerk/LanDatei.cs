@@ -69,7 +69,7 @@ public static class LanDatei
 
         // networkd-Voreinstellung: ohne LinkLocalAddressing=ipv4 fehlt die APIPA-Adresse, und das
         // <ip>.nip.io des Dialogs zeigt dann auf eine richtig formatierte Nummer ohne Host, also auf eine
-        // Seite, die niemand kennt (ADR-0080, Dialogtest 3.6.0-3.6.1).
+        // Seite, die niemand kennt (ADR-0080).
         text.Append("LinkLocalAddressing=ipv4\n");
         text.Append("IPv6AcceptRA=no\n");
         text.Append('\n');
@@ -99,7 +99,7 @@ public static class LanDatei
     }
 
     /// <summary>
-    /// Die Form aus der networkd-Datei lesen, nach der Tabelle unter Schritt 3.1 des Options-Features.
+    /// Die Form aus der networkd-Datei lesen.
     /// Entscheidend für die Zuordnung sind MAC und Namensmuster; den Namen gibt networkd der Schnittstelle,
     /// nicht umgekehrt.
     /// </summary>
@@ -173,7 +173,7 @@ public static class LanDatei
                     }
                     else if (schluessel == "Address")
                     {
-                        adressen.AddRange(woerter);      // Mehrfach-Adressen erscheinen voll (Schritt 3.3.3)
+                        adressen.AddRange(woerter);      // Mehrfach-Adressen erscheinen voll
                     }
                     else if (schluessel == "Gateway" && gateway is null)
                     {
@@ -208,7 +208,7 @@ public static class LanDatei
 
     /// <summary>
     /// Ob die Datei für diese Schnittstelle und diese MAC zählt (networkd-Semantik: alle gesetzten Kriterien
-    /// müssen passen). Namensmuster direkt anzeigen (Besprechung 3.6.0-1); Zuordnung nur durch den Nutzer,
+    /// müssen passen). Namensmuster direkt anzeigen; Zuordnung nur durch den Nutzer,
     /// eine ins Blaue geratene ist Aussperr-Diagnostik (ADR-0083). Lesen LanStatusService und die Vorschau;
     /// ändern wird nie danach ausgewählt (ADR-0071).
     /// </summary>
@@ -276,7 +276,7 @@ public static class LanDatei
 
     /// <summary>
     /// Den Plan für das Speichern: welche Dateien dieser Karte geschrieben, welche übernommenen
-    /// Dialog-Dateien entfernt (ADR-0073) und welche Datei danach gilt (Regel aus dem Test von Schritt 3.4).
+    /// Dialog-Dateien entfernt (ADR-0073) und welche Datei danach gilt.
     /// Wie der Loader zählt nur, was zu Schnittstelle und MAC passt.
     /// </summary>
     public static LanPlan Plane(
@@ -291,7 +291,7 @@ public static class LanDatei
         var aktionen = new List<LanDateiStand> { new(eigener, neuerInhalt) };
 
         // Übernommene Dateien mit dieser und nur dieser MAC entfernen; fremde Macs und Namensmuster gehören
-        // einem anderen Rechner und bleiben (allgemeiner als in Schritt 3.4).
+        // einem anderen Rechner und bleiben.
         foreach (LanNetzDatei datei in liste
             .Where(d => d.Dateiname.StartsWith(UebernommenPraefix, StringComparison.Ordinal))
             .OrderBy(d => d.Dateiname, StringComparer.Ordinal))

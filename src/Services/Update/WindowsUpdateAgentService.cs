@@ -48,7 +48,7 @@ public class WindowsUpdateAgentService : BackgroundService
     private readonly string _componentsRoot;
     private readonly string _componentActivationScript;
     private readonly string _componentActivationResultFile;
-    /// <summary>Was dieses Produkt über den Feed prüft, lädt und wie ein Setup installiert wird (blueprint-prisavan-client-dikasuite.md M1).</summary>
+    /// <summary>Was dieses Produkt über den Feed prüft, lädt und wie ein Setup installiert wird.</summary>
     private readonly UpdateRollenProfil _profil;
     /// <summary>
     /// True, wenn auf diesem Rechner das Windows-Client-Setup nachweislich gelaufen ist
@@ -140,12 +140,12 @@ public class WindowsUpdateAgentService : BackgroundService
     /// Desktop-Client ist das nicht (siehe <see cref="UpdateRollenProfil.Fuer"/>) — der Agent
     /// aktualisiert dann nur noch von Hand. Maßgeblich ist das Setup-Ergebnis, nicht die config:
     /// sonst genügte eine geerbte <c>prisavan.json</c> mit <c>"Role":"client"</c> auf dem Server,
-    /// um diesen still außer Kraft zu setzen (Audit 2026-06-05, P0).
+    /// um diesen still außer Kraft zu setzen.
     /// </summary>
     public bool AutomatischAktiv =>
         _profil.Artefakt != "client" && !_clientSetupInstalliert();
 
-    /// <summary>Installierte Version (Versionsmarke) — für manuelle Update-Prüfung/Chat (blueprint-prisavan-client-dikasuite.md M1).</summary>
+    /// <summary>Installierte Version (Versionsmarke) — für manuelle Update-Prüfung/Chat.</summary>
     public string? InstalledVersion => _readInstalledVersion();
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -218,7 +218,7 @@ public class WindowsUpdateAgentService : BackgroundService
                 }
 
                 // Desktop-Client: kein Feed-Check, kein Auslösen eines Installers. Der Dienst bleibt nur
-                // wegen "Update jetzt installieren" am Leben (blueprint-prisavan-client-dikasuite.md M1).
+                // wegen "Update jetzt installieren" am Leben.
                 _logger.LogInformation("Update-Agent: Windows-Client — automatische Aktualisierung aus, nur noch von Hand (\"Update jetzt installieren\").");
                 // On a client the agent stays alive only until the service stops; manual installs
                 // start through TryStartCheckNow.
@@ -246,7 +246,7 @@ public class WindowsUpdateAgentService : BackgroundService
                 consecutiveFailures = checkSucceeded ? 0 : consecutiveFailures + 1;
 
                 // SystemId ist stabil → pro Kunde ein fester Zeitpunkt im Fenster, und
-                // haengende Kunden spreizen sich automatisch (User-Decision 2026-05-27, blueprints.md §3.4).
+                // haengende Kunden spreizen sich automatisch.
                 var systemId = _config.CurrentConfig.SystemId;
                 var delay = consecutiveFailures == 0
                     ? ErrorReportSchedulePlanner.NextDelay(0, PollInterval, PollInterval, stableSeed: systemId)
@@ -512,7 +512,7 @@ public class WindowsUpdateAgentService : BackgroundService
         if (pem is null)
         {
             // Weder Fetch noch Cache liefern einen Key → fail-closed, Update wird NICHT eingespielt und
-            // das Ergebnis wird gemerkt (Blueprint §7.5: erzwungener Fail-Closed-Fallback, kein Weiter-so).
+            // das Ergebnis wird gemerkt (erzwungener Fail-Closed-Fallback, kein Weiter-so).
             state.LastCheckUtc = UtcNow();
             state.LastResult = "key-unavailable";
             _stateStore.Save(state);
@@ -551,7 +551,7 @@ public class WindowsUpdateAgentService : BackgroundService
         // themselves.
         state.LastCheckUtc = UtcNow();
 
-        // Signatur ist VOR jeder Auswertung/Ausführung zu prüfen (Blueprint §7.3).
+        // Signatur ist VOR jeder Auswertung/Ausführung zu prüfen.
         using (var verifier = new UpdateSignatureVerifier(pem))
         {
             if (!verifier.Verify(manifestJson, signature))
@@ -574,7 +574,7 @@ public class WindowsUpdateAgentService : BackgroundService
             return true;
         }
 
-        // Version des Feeds merken (Status-API: Nutzer sehen "Feed zeigt XX" auch ohne Update, blueprint-prisavan-client-dikasuite.md M5).
+        // Version des Feeds merken (Status-API: Nutzer sehen "Feed zeigt XX" auch ohne Update).
         _lastFeedVersion = manifest.Version;
 
         var installedMark = _readInstalledVersion()?.Trim();
@@ -605,7 +605,7 @@ public class WindowsUpdateAgentService : BackgroundService
             return true;
         }
 
-        // Vertrauensgrenze M1: auf einer Maschine mit Client-Setup wird nie das Master-Setup installiert,
+        // Vertrauensgrenze: auf einer Maschine mit Client-Setup wird nie das Master-Setup installiert,
         // selbst wenn die Rolle das hergibt (config/Marke widersprechen sich). Die config einer manuellen
         // prisavan.json ist nicht vertrauenswürdig, das Setup-Ergebnis schon.
         if (_profil.Artefakt == "master" && _clientSetupInstalliert())
@@ -809,7 +809,7 @@ public class WindowsUpdateAgentService : BackgroundService
     }
 
     /// <summary>
-    /// Key-Quelle (Blueprint §7.2): 1) UpdatePublicKeyUrl (Primary) 2) das zuletzt geladene
+    /// Key-Quelle: 1) UpdatePublicKeyUrl (Primary) 2) das zuletzt geladene
     /// Fetch-Cache. "Mit Embedded Resource"-Fallback gibt es im .NET-Build NICHT — das wäre ein
     /// Verifikations-Downgrade gegenüber dem Rust-Client und ist ausgeschlossen. Ist auch der Cache
     /// leer, bleibt das Ergebnis null (fail-closed).
@@ -868,7 +868,7 @@ public class WindowsUpdateAgentService : BackgroundService
         }
     }
 
-    /// <summary>GET ohne HTTP-Cache (Bekannter Fallstrick §1: Feeds ggf. gecacht).</summary>
+    /// <summary>GET ohne HTTP-Cache (Feeds ggf. gecacht).</summary>
     private static async Task<string> GetStringNoCacheAsync(HttpClient client, string url, CancellationToken ct)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
@@ -881,10 +881,10 @@ public class WindowsUpdateAgentService : BackgroundService
 
     /// <summary>
     /// Lädt die Installer-Datei nach <paramref name="targetFile"/>, prüft die SHA-256 und löscht bei
-    /// Mismatch die Datei sofort (Blueprint §7.4). Gibt einen Status bei Fehlschlag, sonst null.
+    /// Mismatch die Datei sofort. Gibt einen Status bei Fehlschlag, sonst null.
     /// Download in eine Temp-Datei, erst nach erfolgreicher Hash-Prüfung an den Zielnamen
     /// verschieben — eine abgebrochene Übertragung bleibt dadurch nicht als scheinbar
-    /// vollständige Datei liegen (wäre sonst bis zum SHA-Check sichtbar, Blueprint §7.5).
+    /// vollständige Datei liegen (wäre sonst bis zum SHA-Check sichtbar).
     /// </summary>
     private async Task<string?> DownloadArtifactAsync(
         HttpClient client, string feedBase, UpdateArtifact artifact, string? currentVersion,
@@ -1118,7 +1118,7 @@ public class WindowsUpdateAgentService : BackgroundService
                 catch (Exception ex)
                 {
                     // Ohne diesen Abschluss steht PendingVersion für immer auf dem ungetesteten Rollback-Ziel;
-                    // der nächste Zyklus rutscht in den pending-Guard und aktualisiert nie (Audit 2026-06-09, Spur 2).
+                    // der nächste Zyklus rutscht in den pending-Guard und aktualisiert nie.
                     state.LastResult = "rollback-start-failed";
                     _stateStore.Save(state);
                     _logger.LogError(ex, "Update-Agent: Start des Rollback-Setups {File} fehlgeschlagen — Rollback muss manuell angestoßen werden.", prevSetup);
@@ -1223,7 +1223,7 @@ public class WindowsUpdateAgentService : BackgroundService
         }
     }
 
-    /// <summary>Standard → main, Beta → beta (Rust-/Blueprint-Parity, Blueprint §7.2).</summary>
+    /// <summary>Standard → main, Beta → beta.</summary>
     internal static string MapChannel(string configChannel) =>
         string.Equals(configChannel, "beta", StringComparison.OrdinalIgnoreCase) ? "beta" : "main";
 
@@ -1266,7 +1266,7 @@ public class WindowsUpdateAgentService : BackgroundService
         // Nicht auf process.WaitForExit() warten — das Setup beendet den Dienst selbst.
     }
 
-    /// <summary>GET-Check: true wenn HTTP-Erfolg (Selbst-/Kern-API, blueprint-prisavan-client-dikasuite.md §1.5).</summary>
+    /// <summary>GET-Check: true wenn HTTP-Erfolg (Selbst-/Kern-API).</summary>
     private static Func<CancellationToken, Task<bool>> UrlHealthCheck(string url) =>
         async (ct) =>
         {
