@@ -74,7 +74,6 @@ internal static class BaltechHidLinux
     {
         private const int LesenSchreiben = 0x2;       // O_RDWR
         private const int BeiExecSchliessen = 0x80000; // O_CLOEXEC
-        private const short DatenDa = 0x1;            // POLLIN
 
         private int _fd;
 
@@ -97,8 +96,7 @@ internal static class BaltechHidLinux
 
         public byte[]? Lese(int fristMs)
         {
-            var warte = new PollFd { Fd = _fd, Ereignisse = DatenDa };
-            if (poll(ref warte, 1, Math.Max(0, fristMs)) <= 0) return null;
+            if (!LibcPoll.WarteAufDaten(_fd, fristMs)) return null;
 
             var puffer = new byte[2048];
             var n = read(_fd, puffer, puffer.Length);
@@ -114,14 +112,6 @@ internal static class BaltechHidLinux
             }
         }
 
-        [StructLayout(LayoutKind.Sequential)]
-        private struct PollFd
-        {
-            public int Fd;
-            public short Ereignisse;
-            public short Antwort;
-        }
-
         [DllImport("libc", SetLastError = true)]
         private static extern int open([MarshalAs(UnmanagedType.LPUTF8Str)] string pfad, int flags);
 
@@ -130,9 +120,6 @@ internal static class BaltechHidLinux
 
         [DllImport("libc", SetLastError = true)]
         private static extern nint write(int fd, byte[] puffer, nint anzahl);
-
-        [DllImport("libc", SetLastError = true)]
-        private static extern int poll(ref PollFd fds, nuint anzahl, int fristMs);
 
         [DllImport("libc")]
         private static extern int close(int fd);

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reactive.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -379,8 +378,8 @@ public class PrinterService : IDisposable
             var buf = new byte[1];
             // A read on the device cannot be cancelled, so poll waits for the answer and the read
             // starts only once a byte is there; no read is left behind to take a later answer.
-            var warten = new PollFd { Fd = (int)fs.SafeFileHandle.DangerousGetHandle(), Ereignisse = DatenDa };
-            if (await Task.Run(() => poll(ref warten, 1, timeoutMs)) <= 0)
+            var fd = (int)fs.SafeFileHandle.DangerousGetHandle();
+            if (!await Task.Run(() => LibcPoll.WarteAufDaten(fd, timeoutMs)))
                 return null;
             // zero bytes read counts as no answer.
             return await fs.ReadAsync(buf, 0, 1) > 0 ? buf[0] : null;
@@ -394,19 +393,6 @@ public class PrinterService : IDisposable
             fs?.Dispose();
         }
     }
-
-    private const short DatenDa = 0x1; // POLLIN
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct PollFd
-    {
-        public int Fd;
-        public short Ereignisse;
-        public short Antwort;
-    }
-
-    [DllImport("libc", SetLastError = true)]
-    private static extern int poll(ref PollFd fds, nuint anzahl, int fristMs);
 
     private static Task<byte?> QuerySerialStatusAsync(string device, int baud, byte[] query, int timeoutMs) =>
         DeviceLock.RunExclusiveAsync(device, () => Task.FromResult(QuerySerialStatusCore(device, baud, query, timeoutMs)));
