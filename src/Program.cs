@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Threading.Tasks;
 using PrisaVan.Hubs;
@@ -17,6 +19,7 @@ using PrisaVan.Services.Replikation;
 using PrisaVan.Services.SystemAus;
 using PrisaVan.Services.Update;
 using PrisaVan.Services.WindowsDrucker;
+using PrisaVan.Services.Zielserver;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
@@ -89,16 +92,21 @@ public class Program
 
         builder.Services.AddSingleton<ISerialLinkFactory, SerialLinkFactory>();
         builder.Services.AddSingleton<DeviceBridgeService>();
-        // Pairing-Client separat verdrahtet: Zertifikat-Akzeptanz nur für
-        // diese Bootstrap-Abfrage.
+        // Pairing-Client separat verdrahtet: ausser einem gueltigen Zertifikat gilt nur eines, das
+        // zum Host passt und von der bestaetigten Standort-CA des Kassen-Servers stammt, oder ein
+        // Loopback-Ziel.
         builder.Services.AddSingleton<BridgePairingClient>(sp =>
         {
             var cfg = sp.GetRequiredService<IConfigService>();
             var firewall = sp.GetRequiredService<IUfwService>();
             var handler = new HttpClientHandler
             {
-                ServerCertificateCustomValidationCallback =
-                    HttpClientHandler.DangerousAcceptAnyServerCertificateValidator,
+                ServerCertificateCustomValidationCallback = (anfrage, zertifikat, kette, fehler) =>
+                    TlsPruefung.NurLoopbackDarfAbweichen(anfrage, zertifikat, kette, fehler)
+                    || (fehler == SslPolicyErrors.RemoteCertificateChainErrors && zertifikat != null
+                        && cfg.CurrentConfig.ZielserverPin?.CaPem is { } caPem
+                        && ZielserverAbruf.StelltAus(X509Certificate2.CreateFromPem(caPem), zertifikat,
+                            kette?.ChainElements.Select(e => e.Certificate).ToList() ?? [])),
             };
             var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) };
             return new BridgePairingClient(cfg, firewall, http,

@@ -1,8 +1,8 @@
 // Platzhalter fuer den Kassenserver (die Server-Kasse, https://127.0.0.1): die Kopplung der
 // Geraete-Bruecke (api/v1/bridge-pairing/request, /{id}/status, /{id}/complete), die der Schalter-PC
-// aufruft. Ein selbst erzeugtes Zertifikat (die Box nimmt bei der Kopplung jedes an). Die Bestaetigung,
-// die am Server ein Mensch gibt, sind hier /{id}/confirm und /{id}/reject. Gilt nur auf dem Port des
-// Kassenservers.
+// aufruft. Ein selbst erzeugtes Zertifikat (die Box nimmt es an, weil das Ziel 127.0.0.1 ist). Die
+// Bestaetigung, die am Server ein Mensch gibt, sind hier /{id}/confirm und /{id}/reject. Gilt nur auf
+// dem Port des Kassenservers.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;

@@ -117,6 +117,26 @@ public class DeviceBridgeTests(ProgrammFixture programm)
         Assert.Equal(("gekoppelt", "127.0.0.1"), (bruecke.Pairing!.Status, bruecke.AllowFrom[^1]));
     }
 
+    [Fact]
+    public async Task Kopplung_erreicht_einen_fremden_Server_nur_mit_einem_Zertifikat_der_bestaetigten_Standort_CA()
+    {
+        Assert.Equal(HttpStatusCode.OK, await Einstellen(true, Geheimnis));
+        var ip = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+            .First(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        var ca = TestKasse.Ca("Filiale Ost");
+        using var kasse = new TestKasse(TestKasse.Server(ca, ip), an: ip);
+        var config = Dienst<IConfigService>();
+        try
+        {
+            // Ohne bestaetigte Standort-CA bricht schon der TLS-Aufbau ab; die Anfrage erreicht den Server nie.
+            Assert.DoesNotContain("404", (await Kopplung("start", new { ServerAddress = kasse.Adresse })).Fehler);
+            config.Update(c => c.ZielserverPin = new() { Host = kasse.Adresse, CaPem = ca.ExportCertificatePem() });
+            Assert.Equal("Server antwortete mit 404.", (await Kopplung("start", new { ServerAddress = kasse.Adresse })).Fehler);
+        }
+        finally { config.Update(c => c.ZielserverPin = null); }
+    }
+
     private async Task<WebSocket> Verbinden(string geheimnis)
     {
         var client = programm.Fabrik.Server.CreateWebSocketClient();

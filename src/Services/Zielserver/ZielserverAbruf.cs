@@ -144,7 +144,7 @@ public sealed class ZielserverAbruf : IZielserverAbruf
     }
 
     /// <summary>Das Serverzertifikat führt (über die mitgesandten Zwischenzertifikate) zu dieser CA; Zeiten zählen hier nicht.</summary>
-    private static bool StelltAus(X509Certificate2 ca, X509Certificate2 server, List<X509Certificate2> zwischen)
+    internal static bool StelltAus(X509Certificate2 ca, X509Certificate2 server, List<X509Certificate2> zwischen)
     {
         using var kette = new X509Chain();
         kette.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
