@@ -11,7 +11,7 @@ namespace PrisaVan.Services.Update;
 /// </summary>
 public class ApplianceUpdateClient
 {
-    /// <summary>Cache-Datei für den zuletzt geholten Öffentlichen Schlüssel.</summary>
+    /// <summary>Cache-Datei für den zuerst geholten Öffentlichen Schlüssel; danach gilt nur noch er.</summary>
     public const string SchluesselCacheDatei = "zenrono-update-public-key.pem";
 
     /// <summary>Paket, um das sich diese Station kümmert.</summary>
@@ -75,7 +75,7 @@ public class ApplianceUpdateClient
             // reports the feed as unreachable.
             signatur = await OhneCacheAsync(client, basis + "/" + kanal + "/manifest.sig", ct);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // Cancellation is rethrown so the caller sees the abort and it is not reported as an
             // unreachable feed.
@@ -112,25 +112,28 @@ public class ApplianceUpdateClient
         var cache = Path.Combine(_updatesVerzeichnis, SchluesselCacheDatei);
         var url = ChannelEndpoints.ResolveUpdatePublicKeyUrl(_configService.CurrentConfig.UpdatePublicKeyUrl);
 
-        try
+        // A key already in the cache is the pinned one and is never replaced from the network; only
+        // without it is the key fetched and cached.
+        if (!File.Exists(cache))
         {
-            // A fresh key always wins over the cache and replaces it; an empty answer falls back
-            // to the cache.
-            var pem = await client.GetStringAsync(url, ct);
-            if (!string.IsNullOrWhiteSpace(pem))
+            try
             {
-                SchreibeCache(cache, pem);
-                return pem;
+                var pem = await client.GetStringAsync(url, ct);
+                if (!string.IsNullOrWhiteSpace(pem))
+                {
+                    SchreibeCache(cache, pem);
+                    return pem;
+                }
             }
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex,
-                "Appliance-Update: Schluesselabruf von {Url} fehlgeschlagen — versuche Cache.", url);
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex,
+                    "Appliance-Update: Schluesselabruf von {Url} fehlgeschlagen — versuche Cache.", url);
+            }
         }
 
         try

@@ -18,8 +18,8 @@ namespace PrisaVan.Services.Update;
 public class WindowsUpdateAgentService : BackgroundService
 {
     /// <summary>
-    /// The file name of the key cache in the updates directory; the cache is only a fallback when
-    /// fetching the key fails.
+    /// The file name of the key cache in the updates directory; a key stored there is pinned, and the
+    /// key is fetched only while none is stored.
     /// </summary>
     internal const string PublicKeyCacheFileName = "zenrono-update-public-key.pem";
     // Harte Obergrenze gegen endloses Weiterlaufen.
@@ -534,7 +534,7 @@ public class WindowsUpdateAgentService : BackgroundService
             // break the verification.
             signature = (await GetStringNoCacheAsync(client, feedBase + "/manifest.sig", ct)).Trim();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
@@ -809,33 +809,38 @@ public class WindowsUpdateAgentService : BackgroundService
     }
 
     /// <summary>
-    /// Key-Quelle: 1) UpdatePublicKeyUrl (Primary) 2) das zuletzt geladene
-    /// Fetch-Cache. "Mit Embedded Resource"-Fallback gibt es im .NET-Build NICHT — das wäre ein
-    /// Verifikations-Downgrade gegenüber dem Rust-Client und ist ausgeschlossen. Ist auch der Cache
-    /// leer, bleibt das Ergebnis null (fail-closed).
+    /// Key-Quelle: 1) der gespeicherte Key (gepinnt) 2) nur ohne ihn UpdatePublicKeyUrl, dessen
+    /// Antwort gespeichert wird. "Mit Embedded Resource"-Fallback gibt es im .NET-Build NICHT — das
+    /// wäre ein Verifikations-Downgrade gegenüber dem Rust-Client und ist ausgeschlossen. Liefern
+    /// weder Cache noch Abruf einen Key, bleibt das Ergebnis null (fail-closed).
     /// </summary>
     private async Task<string?> ResolvePublicKeyAsync(AppConfig cfg, HttpClient client, CancellationToken ct)
     {
         var cacheFile = Path.Combine(_updatesDir, PublicKeyCacheFileName);
 
-        try
+        // Ein schon gespeicherter Key ist der gepinnte und wird nie aus dem Netz ersetzt; geholt
+        // (und gespeichert) wird nur, solange keiner da ist.
+        if (!File.Exists(cacheFile))
         {
-            var pem = await client.GetStringAsync(
-                ChannelEndpoints.ResolveUpdatePublicKeyUrl(cfg.UpdatePublicKeyUrl), ct);
-            // An empty key from the fetch is not cached and falls through to the cache.
-            if (!string.IsNullOrWhiteSpace(pem))
+            try
             {
-                TryCachePublicKey(cacheFile, pem);
-                return pem;
+                var pem = await client.GetStringAsync(
+                    ChannelEndpoints.ResolveUpdatePublicKeyUrl(cfg.UpdatePublicKeyUrl), ct);
+                // An empty key from the fetch is not cached, so no key is found.
+                if (!string.IsNullOrWhiteSpace(pem))
+                {
+                    TryCachePublicKey(cacheFile, pem);
+                    return pem;
+                }
             }
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "Update-Agent: Public-Key-Fetch fehlgeschlagen — versuche Cache.");
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Update-Agent: Public-Key-Fetch fehlgeschlagen — versuche Cache.");
+            }
         }
 
         try
