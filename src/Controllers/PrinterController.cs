@@ -235,8 +235,12 @@ public class PrinterController : ControllerBase
                 // entry by address is kept.
                 if (printers.Any(p => p.Address == svc.Address)) continue;
 
-                // Services of type _ipp-tls get the ipps scheme. All other types get ipp.
-                var scheme = svc.Type.Contains("_ipp-tls") ? "ipps" : "ipp";
+                // _ipp-tls gets ipps and the other IPP types ipp, both with /ipp/print; an LPD service
+                // (_printer) gets lpd with the queue from its TXT entry rp, a raw service (_pdl) socket.
+                var (scheme, pfad) = svc.Type.StartsWith("_printer")
+                    ? ("lpd", "/" + (svc.Txt.FirstOrDefault(t => t.StartsWith("rp=", StringComparison.OrdinalIgnoreCase))?[3..] ?? ""))
+                    : svc.Type.StartsWith("_pdl") ? ("socket", "")
+                    : (svc.Type.Contains("_ipp-tls") ? "ipps" : "ipp", "/ipp/print");
                 var addr = svc.Address;
 
                 // Removes a zone ID such as "%eth0". The stored Address is also taken without it.
@@ -248,7 +252,7 @@ public class PrinterController : ControllerBase
                 printers.Add(new DiscoveredPrinter
                 {
                     Name = SanitizePrinterName(svc.Name, printers.Select(p => p.Name)),
-                    Uri = $"{scheme}://{addrForUri}:{svc.Port}/ipp/print",
+                    Uri = $"{scheme}://{addrForUri}:{svc.Port}{pfad}",
                     Address = addr,
                     Source = "avahi",
                     MakeModel = svc.Name,
@@ -781,7 +785,13 @@ public class PrinterController : ControllerBase
         }
 
         if (addResult.ExitCode != 0)
+        {
+            // Der alte Drucker ist schon entfernt: unter altem Namen wieder anlegen, sonst ginge er verloren.
+            await _osTools.RunProgAsync("/usr/sbin/lpadmin", ["-p", request.OldName, "-v", uri, "-m", "raw", "-E"]);
+            if (wasDefault)
+                await _osTools.RunProgAsync("/usr/sbin/lpadmin", ["-d", request.OldName]);
             return Ok(new RestResponse { IsOk = false, Message = "Fehler beim Umbenennen: " + addResult.Error });
+        }
 
         // Standard wieder setzen falls nötig
         if (wasDefault)

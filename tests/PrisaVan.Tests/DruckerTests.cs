@@ -91,6 +91,11 @@ public sealed class DruckerTests(ProgrammFixture programm) : IClassFixture<IppDr
             Assert.Contains("PrisaVan Testdruck", Text());
             Assert.Contains("%PDF-1.4", Text());
 
+            // Einen Namen mit Leerzeichen weist lpadmin ab: der Drucker bleibt unter altem Namen, samt Standard.
+            Assert.False((await Rufe<object>("rename", new { oldName = "DruckTest", newName = "Druck Test" })).IsOk);
+            eintrag = await Eintrag("DruckTest");
+            Assert.Equal((uri, true), (eintrag!.Uri, eintrag.IsDefault));
+
             Assert.True((await Rufe<object>("rename", new { oldName = "DruckTest", newName = "DruckTest2" })).IsOk);
             Assert.Null(await Eintrag("DruckTest"));
             Assert.True((await Eintrag("DruckTest2"))!.IsDefault);
@@ -199,6 +204,28 @@ public sealed class DruckRegelnTests : IDisposable
         File.Delete(lp1);
         signal.Melden();
         Assert.False(bruecke.IstOffen(9101));
+    }
+
+    [Fact]
+    public async Task AvahiDruckerBekommenDieUriIhresDiensttyps()
+    {
+        static AvahiServiceInfo Dienst(string typ, string adresse, int port, params string[] txt) =>
+            new() { Name = typ, Type = typ, Address = adresse, Port = port, Txt = [.. txt] };
+        var avahi = Attrappe.Neu<IAvahiService>((_, _) => new List<AvahiServiceInfo>
+        {
+            Dienst("_ipp._tcp", "10.0.0.1", 631), Dienst("_printer._tcp", "10.0.0.2", 515, "rp=lager"),
+            Dienst("_pdl-datastream._tcp", "10.0.0.3", 9100),
+        });
+        var os = Attrappe.Neu<IOsToolsService>((m, _) => m.Name switch
+        {
+            "get_IsLinux" => true,
+            "GetUnitStatusAsync" => Task.FromResult<SystemDUnit?>(new() { Active = true }),
+            _ => Task.FromResult(new ProcessResult()),
+        });
+        var antwort = (await new PrisaVan.Controllers.PrinterController(NullLogger<PrisaVan.Controllers.PrinterController>.Instance,
+            os, avahi, null!, null!).Discover()).Result as Microsoft.AspNetCore.Mvc.OkObjectResult;
+        Assert.Equal(["ipp://10.0.0.1:631/ipp/print", "lpd://10.0.0.2:515/lager", "socket://10.0.0.3:9100"],
+            ((RestResponse<List<DiscoveredPrinter>>)antwort!.Value!).Data!.Select(d => d.Uri));
     }
 
     [Fact]
