@@ -282,14 +282,14 @@ internal static class BaltechBrp
                     }
 
                     break;
-                case 0x80:
+                case 0x90:
                     // The sums run per report ID, so several main items in one report add
-                    // together. Case 0x80 counts toward the output sizes and case 0x90 toward the
-                    // prefix sizes.
+                    // together. Output items (0x90) give the sizes that frames are packed into, and
+                    // Input items (0x80) the prefix sizes.
                     ausgaben[id] = ausgaben.GetValueOrDefault(id) + (groesse * anzahl);
 
                     break;
-                case 0x90:
+                case 0x80:
                     prefixe[id] = prefixe.GetValueOrDefault(id) + (groesse * anzahl);
 
                     break;

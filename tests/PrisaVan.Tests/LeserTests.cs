@@ -182,6 +182,14 @@ public class LeserTests(ProgrammFixture programm)
         Assert.Equal("0C00092C01", Convert.ToHexString(BaltechBrp.Rahmen(BaltechBrp.SysCfgSetValue, new byte[300])[..5]));
     }
 
+    [Fact]
+    public void HID_Rahmen_gehen_in_die_Groesse_des_Output_Reports()
+    {
+        // Report 1 des Deskriptors: 14 Byte Input (0x81), 30 Byte Output (0x91).
+        var groessen = BaltechBrp.LeseDeskriptor(Convert.FromHexString("85017508950E8102951E9102"))!;
+        Assert.Equal(1 + 30, BaltechBrp.Verpacke(BaltechBrp.Rahmen(BaltechBrp.SysGetInfo, []), groessen).Length);
+    }
+
     internal static async Task Warte(Func<bool> bedingung)
     {
         for (var i = 0; i < 100 && !bedingung(); i++) await Task.Delay(100);
